@@ -1,0 +1,378 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Timers;
+using System.IO.Ports;
+
+namespace Protocols
+{
+    public class MODBUSCOM_Class
+    {
+        // Instance of serial class
+        static SerialPort _serialPort = new SerialPort();    // class for host COM port
+        private byte[] startByte = { 0xc0 };
+        private byte[] stopByte = { 0xc1 };
+        private byte[] DataBuffer;                         // buffer for receive data
+        public byte[] TitleToModem = { 0xd3, 0xd3 };               // Title to modem
+        private byte TimeOut = 0xFF;
+        private bool DataReceived = false;
+        // Watchdog timer
+        System.Timers.Timer WatchdogTimer = new System.Timers.Timer();
+
+        /// <summary>
+        /// Initial port for communication
+        /// </summary>
+        /// <param name="_PortName">Port name</param>
+        /// <param name="_BaudRate">Port baudrate</param>
+        /// <param name="_DataBits">Port databits: 8 or 7</param>
+        /// <param name="_StopBits">Port stopbits: 1 or 2</param>
+        /// <param name="_DtrRts">Port flow control: 0 - Dtr/Rts off, 1 - Dtr/Rts on</param>
+        /// <returns>Error code</returns>
+        public byte InitCOMPort(string _PortName, int _BaudRate, int _DataBits, int _StopBits, int _DtrRts)
+        {
+            try
+            {
+                if (_serialPort.IsOpen)
+                {
+                    _serialPort.Close();
+                    Thread.Sleep(100);
+                }
+                _serialPort.PortName = _PortName;
+                _serialPort.BaudRate = _BaudRate;
+                _serialPort.DataBits = _DataBits;
+                _serialPort.Parity = Parity.None;
+                _serialPort.Handshake = Handshake.None;
+                if (_StopBits == 1)
+                {
+                    _serialPort.StopBits = StopBits.One;
+                }
+                else
+                {
+                    _serialPort.StopBits = StopBits.Two;
+                }
+                if (_DtrRts == 1)
+                {
+                    _serialPort.DtrEnable = true;
+                    _serialPort.RtsEnable = true;
+                }
+                else
+                {
+                    _serialPort.DtrEnable = false;
+                    _serialPort.RtsEnable = false;
+                }
+            }
+            catch { return _err(25); }
+            try { _serialPort.Open(); }
+            catch { return _err(25); }
+            return _err();
+        }
+        /// <summary>
+        /// Close port
+        /// </summary>
+        public void CloseCOMPort()
+        {
+            try { _serialPort.Close(); }
+            catch { }
+        }
+        /// <summary>
+        /// Event handler indicating data received over the port
+        /// </summary>
+        /// <param name="sender">Default serial class</param>
+        /// <param name="e">Default serial class</param>
+        private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
+        {
+            int bytes;
+            try
+            {
+                bytes = _serialPort.BytesToRead;
+            }
+            catch { return; }
+            if (bytes >= 5)
+            {
+                try
+                {
+                    Thread.Sleep(35);
+                    bytes = _serialPort.BytesToRead;
+                    Array.Resize(ref DataBuffer, bytes);
+                    _serialPort.Read(DataBuffer, 0, bytes);
+                    DataReceived = true;
+                }
+                catch { }
+            }
+
+        }
+        /// <summary>
+        /// Writing data to Modem
+        /// </summary>
+        /// <param name="Command">Command</param>
+        /// <param name="Data">Writing data</param>
+        /// <returns></returns>
+        public byte COMPortWrite(byte Command, byte[] Data = null)
+        {
+            byte[] commandArray = { Command };                      // Command in array 1 byte
+            byte crc;                                               // Calculating crc for send packet
+            byte[] crcArray;                                        // CRC in array 1 byte
+            byte[] frameToSend;
+            byte[] frameAfterReplace;                               // Send packet after replace 192, 193, 219 bytes
+            int kk;
+            byte[] frameForModem;
+
+            if (Data == null) Data = new byte[0];
+            try
+            {
+                // short frame without replace and before replace
+                crc = CalcCRC(ConcatArrays(TitleToModem, commandArray, Data));
+                crcArray = new byte[] { crc };
+                frameToSend = ConcatArrays(TitleToModem, commandArray, Data, crcArray);
+                // replacing 192, 193, 219 bytes
+                frameAfterReplace = new byte[frameToSend.Length];
+                kk = 0;
+                foreach (var b in frameToSend)
+                {
+                    switch (b)
+                    {
+                        case 0xC0:
+                            frameAfterReplace[kk] = 0xDB;
+                            Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
+                            kk++;
+                            frameAfterReplace[kk] = 0xDC;
+                            break;
+                        case 0xDB:
+                            frameAfterReplace[kk] = 0xDB;
+                            Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
+                            kk++;
+                            frameAfterReplace[kk] = 0xDD;
+                            break;
+                        case 0xC1:
+                            frameAfterReplace[kk] = 0xDB;
+                            Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
+                            kk++;
+                            frameAfterReplace[kk] = 0xDE;
+                            break;
+                        default:
+                            frameAfterReplace[kk] = b;
+                            break;
+                    }
+                    kk++;
+                }
+                // packet for send to Modem
+                frameForModem = ConcatArrays(startByte, frameAfterReplace, stopByte);
+                _serialPort.Write(frameForModem, 0, frameForModem.Length);
+                return _err();
+            }
+            catch { return _err(24); }
+        }
+        /// <summary>
+        /// Read data from modem
+        /// </summary>
+        /// <param name="TimeWait">Time wait in ms</param>
+        /// <param name="Data">Reading data</param>
+        /// <returns>Error code</returns>
+        public byte COMPortRead(int TimeWait, out byte[] Data)
+        {
+            byte[] replaceData = new byte[] { };            // Empty massive for analising packet
+            TimeOut = 0xff;
+            Array.Resize(ref DataBuffer, 1);
+            Array.Resize(ref replaceData, 1);
+            DataReceived = false;
+            Data = null;
+            // Creating time out for read data
+            WatchdogTimer.AutoReset = true;
+            WatchdogTimer.Interval = TimeWait;
+            WatchdogTimer.Elapsed += new ElapsedEventHandler(TimeOutAction);
+            WatchdogTimer.Start();
+            // Creating subscrite for read event from port
+            _serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
+            // Waiting when already have dat from Modem or time out
+            while (!DataReceived)
+            {
+                if (TimeOut == 0)
+                {
+                    WatchdogTimer.Stop();
+                    return _err(6); // no answer
+                }
+            }
+            WatchdogTimer.Stop();
+            // Analising and restoring replace
+            try
+            {
+                int kk = 0;
+                for (int i = 0; i < DataBuffer.Length; i++)
+                {
+                    kk++;
+                    Array.Resize(ref replaceData, kk);
+                    if (DataBuffer[i] == 219)
+                    {
+                        switch (DataBuffer[i + 1])
+                        {
+                            case 220:  // DB DC to C0
+                                replaceData[kk - 1] = 192;
+                                i++;
+                                break;
+                            case 221:  // DB DD to DB
+                                replaceData[kk - 1] = 219;
+                                i++;
+                                break;
+                            case 222:  // DB DE to C1
+                                replaceData[kk - 1] = 193;
+                                i++;
+                                break;
+                        }
+                    }
+                    else
+                    { replaceData[kk - 1] = DataBuffer[i]; }
+                }
+            }
+            catch { return _err(9); }
+            // Analising frame after restoring
+            DataBuffer = replaceData;
+            // Analising coorect frame
+            try
+            {
+                if (DataBuffer[0] != 0xC0)
+                { return _err(1); }               // error start bit
+                if (DataBuffer[DataBuffer.Length - 1] != 0xC1)
+                { return _err(2); }               // error stop bit
+                if (DataBuffer[1] != TitleToModem[0] || DataBuffer[2] != TitleToModem[1])
+                { return _err(3); }                                // Error Title to Modem
+                byte[] crcFrame = new byte[DataBuffer.Length - 3];       // array for CRC calculating
+                for (int i = 1; i < DataBuffer.Length - 2; i++)
+                { crcFrame[i - 1] = DataBuffer[i]; }              // creating data array for calculating CRC
+                byte recievedCRC = DataBuffer[DataBuffer.Length - 2];    // receive CRC
+                if (CalcCRC(crcFrame) != recievedCRC)
+                { return _err(5); }                                // error CRC
+            }
+            catch { return _err(9); }
+            // Check if have error code from Modem
+            try
+            {
+                if (DataBuffer[4] != 0)
+                {
+                    byte err;
+                    switch (DataBuffer[4])
+                    {
+                        case 1:
+                            err = 11;
+                            break;  // error answer command for Modem
+                        case 2:
+                            err = 12;
+                            break;  // error CRC for Modem
+                        case 3:
+                            err = 10;
+                            break;  //Error not support function for Modem
+                        case 0x08:
+                            err = 13;
+                            break;  //wait busy time out
+                        case 0x16:
+                            err = 14;
+                            break;  //eeprom not available
+                        case 0x17:
+                            err = 15;
+                            break;  //Data Compare Error
+                        case 0x18:
+                            err = 16;
+                            break;  //write eror
+                        case 0x19:
+                            err = 17;
+                            break;  //erase error
+                        case 0x20:
+                            err = 18;
+                            break;  //Flash not available
+                        case 0x21:
+                            err = 19;
+                            break;  //Erase protect error
+                        case 0x22:
+                            err = 20;
+                            break;  //flash operating error
+                        case 0x32:
+                            err = 21;
+                            break;  //answer wait time out
+                        // identification errors
+                        case 0x11:
+                            err = 25;
+                            break;  //Default Password
+                        case 0x12:
+                            err = 26;
+                            break;  //Trial password wrond
+                        case 0x13:
+                            err = 27;
+                            break;  //Wait password wrond
+                        case 0x14:
+                            err = 28;
+                            break;  //Trial block
+                        default:
+                            err = 1;
+                            break;
+                    }
+                    return _err(err);
+                }
+            }
+            catch { return _err(9); }
+            // Receive data if answer OK
+            try
+            {
+                Array.Resize(ref Data, DataBuffer.Length - 7);
+                for (int i = 5; i < DataBuffer.Length - 2; i++)
+                {
+                    Data[i - 5] = DataBuffer[i];
+                }
+            }
+            catch { return _err(8); }
+            return _err();
+        }
+        public void COMPortTimeOut(int Read, int Write)
+        {
+            _serialPort.ReadTimeout = Read;
+            _serialPort.WriteTimeout = Write;
+        }
+        /// <summary>
+        /// Time out action for read data
+        /// </summary>
+        /// <param name="sender">Default serial class</param>
+        /// <param name="e">Default serial class</param>
+        private void TimeOutAction(object sender, ElapsedEventArgs e)
+        {
+            TimeOut = 0;
+        }
+        /// <summary>
+        /// Calculating CRC
+        /// </summary>
+        /// <param name="FrameData">Frame start from FrameType frame</param>
+        /// <returns>byte CRC</returns>
+        public byte CalcCRC(byte[] FrameData)
+        {
+            byte CRC = 0;             // CRC for calculating
+            try
+            {
+                for (int i = 0; i < FrameData.Length; i++)
+                { CRC -= FrameData[i]; }
+                return CRC;
+            }
+            catch { return CRC; }
+        }
+        /// <summary>
+        /// Error code
+        /// </summary>
+        /// <param name="le">Error code</param>
+        /// <returns>Error code</returns>
+        private byte _err(byte le = 0) { return le; }
+        /// <summary>
+        /// Conectig bytes array
+        /// </summary>
+        /// <typeparam name="T">byte</typeparam>
+        /// <param name="list">byte</param>
+        /// <returns></returns>
+        private static T[] ConcatArrays<T>(params T[][] list)
+        {
+            var result = new T[list.Sum(a => a.Length)];
+            int offset = 0;
+            for (int x = 0; x < list.Length; x++)
+            {
+                list[x].CopyTo(result, offset);
+                offset += list[x].Length;
+            }
+            return result;
+        }
+    }
+}

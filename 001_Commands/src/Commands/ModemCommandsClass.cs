@@ -104,7 +104,7 @@ namespace Commands
         /// </summary>
         /// <returns>Код типа: bbbbbbbb (b - byte)
         /// bbbbbbbb - код ошибки</returns>
-        public UInt16 ConfigurationModeRemote(bool mode, out byte type)
+        public UInt16 ConfigurationModeRemote(bool mode, ref byte type)
         {
             try
             {
@@ -213,7 +213,7 @@ namespace Commands
             FIND.TitleToModemMODBUS[0] = Addr;
             FIND.TitleToModemMODBUS[1] = Func;
         }
-        public UInt16 GetModemRequisitesInfo(byte ModemModel, out ModemInfo RequisitesInfo)
+        public UInt16 GetModemRequisitesInfo(byte ModemModel, ref ModemInfo RequisitesInfo)
         {
             ModemInfo r = new ModemInfo("", "", "", "", "", "", "");
             RequisitesInfo = r;
@@ -351,7 +351,7 @@ namespace Commands
         /// <param name="Configuration">Конфигурация 1хSIM</param>
         /// <returns>Код типа: bbbbbbbb (b - byte)
         /// bbbbbbbb - код ошибки</returns>
-        public UInt16 GetModem1xSIMConfiguration(out Modem1xSIMConfiguration Configuration)
+        public UInt16 GetModem1xSIMConfiguration(ref Modem1xSIMConfiguration Configuration)
         {
             String[] ParamValue = new String[8];
             Modem1xSIMConfiguration Configuration_ = new Modem1xSIMConfiguration("", "", "", "", "", "", "", "");
@@ -443,8 +443,8 @@ namespace Commands
         /// <returns>true - подключен / false - не подключен</returns>
         public Boolean CheckConnect1xSIM()
         {
-            Modem1xSIMConfiguration Configuration_;
-            StatusCodeF = GetModem1xSIMConfiguration(out Configuration_);
+            Modem1xSIMConfiguration Configuration_ = new Modem1xSIMConfiguration();
+            StatusCodeF = GetModem1xSIMConfiguration(ref Configuration_);
             if (StatusCodeF != 0) { return false; }
             return true;
         }
@@ -600,7 +600,7 @@ namespace Commands
         /// <param name="Configuration">Конфигурация ISM</param>
         /// <returns>Код типа: bbbbbbbb (b - byte)
         /// bbbbbbbb - код ошибки</returns>
-        public UInt16 GetModemISMConfiguration(out ModemISMConfiguration Configuration)
+        public UInt16 GetModemISMConfiguration(ref ModemISMConfiguration Configuration)
         {
             String[] ParamValue = new String[2];
             ModemISMConfiguration Configuration_ = new ModemISMConfiguration("", "");
@@ -971,7 +971,7 @@ namespace Commands
         /// <param name="Configuration">Конфигурация WiFi</param>
         /// <returns>Код типа: bbbbbbbb (b - byte)
         /// bbbbbbbb - код ошибки</returns>
-        public UInt16 GetModemWiFiConfiguration(out ModemWiFiConfiguration Configuration)
+        public UInt16 GetModemWiFiConfiguration(ref ModemWiFiConfiguration Configuration)
         {
             String[] ParamValue = new String[25];
             ModemWiFiConfiguration Configuration_ = new ModemWiFiConfiguration("", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "");
@@ -1482,7 +1482,7 @@ namespace Commands
         /// <param name="Configuration">Конфигурация 2хSIM</param>
         /// <returns>Код типа: bbbbbbbb (b - byte)
         /// bbbbbbbb - код ошибки</returns>
-        public UInt16 GetModem2xSIMConfiguration(out Modem2xSIMConfiguration Configuration)
+        public UInt16 GetModem2xSIMConfiguration(ref Modem2xSIMConfiguration Configuration)
         {
             String[] ParamValue = new String[37];
             Modem2xSIMConfiguration Configuration_ = new Modem2xSIMConfiguration("", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", 0x00, 0x00);

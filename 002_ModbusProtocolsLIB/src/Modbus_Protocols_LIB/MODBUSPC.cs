@@ -169,7 +169,7 @@ namespace Protocols
         /// <param name="TimeWait">Time wait in ms</param>
         /// <param name="Data">Reading data</param>
         /// <returns>Error code</returns>
-        public byte COMPortRead(int TimeWait, out byte[] Data)
+        public byte COMPortRead(int TimeWait, ref byte[] Data)
         {
             byte[] replaceData = new byte[] { };            // Empty massive for analising packet
             TimeOut = 0xff;

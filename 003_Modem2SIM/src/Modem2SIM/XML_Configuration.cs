@@ -2,7 +2,7 @@ using System;
 
 using System.Xml;
 using System.IO;
-using RENBEVAN.Modems.Commands;
+using Commands;
 
 namespace Modem2SIM
 {

@@ -111,7 +111,7 @@ namespace Protocols
             _serialPort.Write(data, 0, data.Length);
         }
 
-        public byte COMPortRead(int TimeWait, bool Confirm, out string Data)
+        public byte COMPortRead(int TimeWait, bool Confirm, ref string Data)
         {
             byte[] _buffer = new byte[0];
             TimeOut = 0xFF;

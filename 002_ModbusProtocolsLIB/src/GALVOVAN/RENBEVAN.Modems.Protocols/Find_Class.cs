@@ -159,7 +159,7 @@ namespace Protocols
             return (UInt16)(lo | (src >> 8));
         }
 
-        private static int CalcPSW(int ModemKey, int PCKey)
+        public static int CalcPSW(int ModemKey, int PCKey)
         {
             int result = 0;
 

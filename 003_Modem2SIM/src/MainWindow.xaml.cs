@@ -3456,7 +3456,7 @@ namespace Modem2SIM
         {
             try
             {
-                Process.Start(BaseDir + @"\User Manual.pdf");
+                Process.Start(new ProcessStartInfo(BaseDir + @"\User Manual.pdf") { UseShellExecute = true });
             }
             catch
             {

@@ -48,6 +48,7 @@ namespace Commands
         public bool RemoteMode = false;
         public bool[] ChangeParams;
         public bool LoadConfigFile = false;
+        static ModemCommandsClass() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); }  // cp1251 для реквизитов
         #endregion
 
         #region DEBUG
@@ -147,7 +148,7 @@ namespace Commands
 
                         // Расчет пароля
                         var pkey = BitConverter.ToInt32(Data, 0);
-                        int CalculatedPSW = CalcPSW(MyKey, pkey);
+                        int CalculatedPSW = Find_Class.CalcPSW(MyKey, pkey);
                         var Password = BitConverter.GetBytes(CalculatedPSW);
                         LAN.WriteTCP(CMD_PWD, Password);
                         StatusCode = LAN.ReadTCP(TimeOutTCP, out NoData);
@@ -506,7 +507,7 @@ namespace Commands
 
                     // Расчет пароля
                     var pkey = BitConverter.ToInt32(Data, 0);
-                    var CalculatedPSW = CalcPSW(MyKey, pkey);
+                    var CalculatedPSW = Find_Class.CalcPSW(MyKey, pkey);
                     var Password = BitConverter.GetBytes(CalculatedPSW);
                     MODBUS.COMPortWrite(CMD_PWD, Password);
                     StatusCode = MODBUS.COMPortRead(DefTimeOut, ref NoData);
@@ -868,7 +869,7 @@ namespace Commands
 
                     // Расчет пароля
                     var pkey = BitConverter.ToInt32(Data, 0);
-                    var CalculatedPSW = CalcPSW(MyKey, pkey);
+                    var CalculatedPSW = Find_Class.CalcPSW(MyKey, pkey);
                     var Password = BitConverter.GetBytes(CalculatedPSW);
                     MODBUS.COMPortWrite(CMD_PWD, Password);
                     StatusCode = MODBUS.COMPortRead(DefTimeOut, ref NoData);
@@ -1286,7 +1287,7 @@ namespace Commands
 
                     // Расчет пароля
                     var pkey = BitConverter.ToInt32(Data, 0);
-                    var CalculatedPSW = CalcPSW(MyKey, pkey);
+                    var CalculatedPSW = Find_Class.CalcPSW(MyKey, pkey);
                     var Password = BitConverter.GetBytes(CalculatedPSW);
                     MODBUS.COMPortWrite(CMD_PWD, Password);
                     StatusCode = MODBUS.COMPortRead(DefTimeOut, ref NoData);

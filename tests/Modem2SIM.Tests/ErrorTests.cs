@@ -1,0 +1,130 @@
+// Ошибки, на которых стоят задания: плохие начало, конец, заголовок, CRC, номер кадра в ответе
+// и коды ошибок модема (0x08 -> 13, 0x01 -> 11) в MODBUSCOM_Class, MODBUSTCP_Class, VTP_Class и Find_Class
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Commands;
+using ModemStandIn;
+using Protocols;
+using Xunit;
+
+namespace Modem2SIM.Tests
+{
+    public class ErrorTests
+    {
+        /// <summary>Ответ на сырой кадр запроса с ошибкой fault (MODBUS: A F CMD ERR; TCP: 8 байт заголовка, ERR; VTP: 20 83 73 N ERR)</summary>
+        private static byte[] Answer(byte[] request, string protocol, string fault)
+        {
+            var body = new List<byte>();
+            if (protocol == "VTP") body.AddRange(new byte[] { 0x20, fault == "title" ? (byte)0x84 : (byte)0x83, 0x73, (byte)(request[4] + (fault == "number" ? 1 : 0)) });
+            else if (protocol == "TCP") body.AddRange(request.Skip(1).Take(8));
+            else body.AddRange(new byte[] { (byte)(request[1] ^ (fault == "title" ? 1 : 0)), request[2], request[3] });
+            body.Add(fault == "err08" ? (byte)0x08 : fault == "err01" ? (byte)0x01 : (byte)0);
+            if (protocol == "VTP") body.AddRange(BitConverter.GetBytes((ushort)(Window.VTP.CalcCRC(body.ToArray()) ^ (fault == "crc" ? 1 : 0))));
+            else body.Add((byte)(Links_Class.Sum(body) + (fault == "crc" ? 1 : 0)));
+            byte[] frame = Links_Class.Frame(body);
+            if (fault == "start") frame[0] = 0xAA;
+            if (fault == "end") frame[frame.Length - 1] = 0xAA;
+            return frame;
+        }
+
+        [Theory]
+        [InlineData("MODBUS", "start", 1)]
+        [InlineData("MODBUS", "end", 2)]
+        [InlineData("MODBUS", "title", 3)]
+        [InlineData("MODBUS", "crc", 5)]
+        [InlineData("MODBUS", "err08", 13)]
+        [InlineData("MODBUS", "err01", 11)]
+        [InlineData("VTP", "start", 1)]
+        [InlineData("VTP", "end", 2)]
+        [InlineData("VTP", "title", 3)]
+        [InlineData("VTP", "number", 4)]
+        [InlineData("VTP", "crc", 5)]
+        [InlineData("VTP", "err08", 13)]
+        [InlineData("VTP", "err01", 11)]
+        [InlineData("FindMODBUS", "start", 1)]
+        [InlineData("FindMODBUS", "end", 2)]
+        [InlineData("FindMODBUS", "title", 3)]
+        [InlineData("FindMODBUS", "crc", 5)]
+        [InlineData("FindMODBUS", "err08", 13)]
+        [InlineData("FindMODBUS", "err01", 11)]
+        [InlineData("FindVTP", "start", 1)]
+        [InlineData("FindVTP", "end", 2)]
+        [InlineData("FindVTP", "title", 3)]
+        [InlineData("FindVTP", "number", 4)]
+        [InlineData("FindVTP", "crc", 5)]
+        [InlineData("FindVTP", "err08", 13)]
+        [InlineData("FindVTP", "err01", 11)]
+        public void SerialReadersRejectBadAnswersAndMapModemErrors(string reader, string fault, int code)
+        {
+            using (var pty = new PtyPort())
+            {
+                pty.ReplyLater(request => Answer(request, reader.EndsWith("VTP") ? "VTP" : "MODBUS", fault));
+                byte[] Data;
+                if (reader == "MODBUS")
+                {
+                    ModemCommandsClass CMD = Window.CMD();
+                    CMD.InitCOMPortModem2xSIM(pty.Name, 115200, 8, 1, 0);
+                    Assert.Equal(0x100 | code, CMD.ConfigurationMode(2, true));
+                }
+                else if (reader == "VTP")
+                {
+                    Window.VTP.InitCOMPort(pty.Name, 115200, 8, 1, 0);
+                    Window.VTP.COMPortWrite(0x07);
+                    Assert.Equal(code, Window.VTP.COMPortRead(350, out Data));
+                }
+                else
+                {
+                    var FIND = new Find_Class();
+                    FIND.InitCOMPort(pty.Name, 115200, 8, 1, 0);
+                    if (reader == "FindVTP") FIND.COMPortWriteVTP(0x07);
+                    else FIND.COMPortWriteMODBUS(0x07);
+                    Assert.Equal(code, reader == "FindVTP" ? FIND.COMPortReadVTP(350, out Data) : FIND.COMPortReadMODBUS(350, out Data));
+                    FIND.CloseCOMPort();
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData("start", 1)]
+        [InlineData("end", 2)]
+        [InlineData("crc", 5)]
+        [InlineData("err08", 13)]
+        [InlineData("err01", 11)]
+        public void ServerReaderRejectsBadAnswersAndMapsModemErrors(string fault, int code)
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            new Thread(() =>
+            {
+                using (TcpClient client = server.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    var request = new List<byte>();
+                    while (!request.Contains(0xC1)) request.Add((byte)stream.ReadByte());
+                    byte[] a = Answer(request.ToArray(), "TCP", fault);
+                    stream.Write(a, 0, a.Length);
+                    Thread.Sleep(500);
+                }
+            }).Start();
+            ModemCommandsClass CMD = Window.CMD(true);
+            try
+            {
+                Assert.Equal(0, CMD.RemoteServerConnect("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port.ToString()));
+                CMD.SetAddr(new byte[] { 0x07, 0x5C, 0x14, 0xEF });
+                CMD.SetTimeOut(2000);
+                byte type = 0;
+                Assert.Equal(0x100 | code, CMD.ConfigurationModeRemote(true, ref type));
+            }
+            finally
+            {
+                CMD.Disconnect();
+                CMD.RemoteMode = false;
+                server.Stop();
+            }
+        }
+    }
+}

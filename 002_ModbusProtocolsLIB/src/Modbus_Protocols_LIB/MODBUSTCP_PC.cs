@@ -142,7 +142,6 @@ namespace Protocols
                     {
                         byte[] myReadBuffer = new byte[tcpСlient.Available];
                         netStream.Read(myReadBuffer, 0, myReadBuffer.Length);
-                        Array.Resize(ref dataBuffer, myReadBuffer.Length);
                         dataBuffer = myReadBuffer;
                     }
                     Thread.Sleep(100);

@@ -42,12 +42,9 @@ namespace ModemStandIn
             return body.ToArray();
         }
 
-        public static byte Sum(IEnumerable<byte> data)
-        {
-            byte crc = 0;
-            foreach (byte b in data) crc -= b;
-            return crc;
-        }
+        // CRC кадров - функции классов протоколов
+        public static readonly MODBUSCOM_Class MODBUS = new MODBUSCOM_Class();
+        private static readonly VTP_Class VTP = new VTP_Class();
 
         /// <summary>
         /// Выделяет из буфера кадры C0 .. C1 (без C0 и C1, замены восстановлены)
@@ -71,24 +68,30 @@ namespace ModemStandIn
         /// </summary>
         public static byte[] AnswerSerial(SimModem_Class modem, byte[] f)
         {
-            byte[] data = new byte[0];
-            byte err;
             if (f.Length >= 7 && f[0] == 0x20 && f[1] == 0x03 && f[2] == 0x73)
             {
-                VTP_Class VTP = new VTP_Class();
+                byte[] data = new byte[0];
                 bool crcOk = VTP.CalcCRC(f[..^2]) == (f[^2] | f[^1] << 8);
-                err = crcOk ? modem.Command(f[4], f[5..^2], out data) : (byte)0x02;
+                byte err = crcOk ? modem.Command(f[4], f[5..^2], out data) : (byte)0x02;
                 var body = new List<byte> { 0x20, 0x83, 0x73, f[3], err };
                 body.AddRange(data);
                 body.AddRange(BitConverter.GetBytes(VTP.CalcCRC(body.ToArray())));
                 return Frame(body);
             }
             if (f.Length < 4 || f[0] != modem.Address) return null;
-            bool sumOk = Sum(f[..^1]) == f[^1];
-            err = sumOk ? modem.Command(f[2], f[3..^1], out data) : (byte)0x02;
-            var answer = new List<byte> { f[0], f[1], f[2], err };
+            return AnswerBinary(modem, f, 3);
+        }
+
+        /// <summary>
+        /// Ответ на кадр двоичного протокола: заголовок запроса (последний байт - команда), ERR, DATA, CRC
+        /// </summary>
+        private static byte[] AnswerBinary(SimModem_Class modem, byte[] f, int header)
+        {
+            byte[] data = new byte[0];
+            byte err = MODBUS.CalcCRC(f[..^1]) == f[^1] ? modem.Command(f[header - 1], f[header..^1], out data) : (byte)0x02;
+            var answer = new List<byte>(f[..header]) { err };
             answer.AddRange(data);
-            answer.Add(Sum(answer));
+            answer.Add(MODBUS.CalcCRC(answer.ToArray()));
             return Frame(answer);
         }
 
@@ -182,12 +185,7 @@ namespace ModemStandIn
                         {
                             SimModem_Class modem;
                             if (f.Length < 9 || !modems.TryGetValue(Convert.ToHexString(f[2..6].Reverse().ToArray()), out modem)) continue;
-                            byte[] data = new byte[0];
-                            byte err = Sum(f[..^1]) == f[^1] ? modem.Command(f[7], f[8..^1], out data) : (byte)0x02;
-                            var answer = new List<byte>(f[..8]) { err };
-                            answer.AddRange(data);
-                            answer.Add(Sum(answer));
-                            byte[] a = Frame(answer);
+                            byte[] a = AnswerBinary(modem, f, 8);
                             stream.Write(a, 0, a.Length);
                         }
                     }

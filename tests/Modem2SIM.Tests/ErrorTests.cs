@@ -24,7 +24,7 @@ namespace Modem2SIM.Tests
             else body.AddRange(new byte[] { (byte)(request[1] ^ (fault == "title" ? 1 : 0)), request[2], request[3] });
             body.Add(fault == "err08" ? (byte)0x08 : fault == "err01" ? (byte)0x01 : (byte)0);
             if (protocol == "VTP") body.AddRange(BitConverter.GetBytes((ushort)(Window.VTP.CalcCRC(body.ToArray()) ^ (fault == "crc" ? 1 : 0))));
-            else body.Add((byte)(Links_Class.Sum(body) + (fault == "crc" ? 1 : 0)));
+            else body.Add((byte)(Links_Class.MODBUS.CalcCRC(body.ToArray()) + (fault == "crc" ? 1 : 0)));
             byte[] frame = Links_Class.Frame(body);
             if (fault == "start") frame[0] = 0xAA;
             if (fault == "end") frame[frame.Length - 1] = 0xAA;

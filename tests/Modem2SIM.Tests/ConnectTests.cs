@@ -1,6 +1,7 @@
 // Задания 2, 3, 11, 15: подключение к модему, поиск на COM-портах, адрес в кадре, обмен ВТП
 using System.Threading;
 using Commands;
+using ModemStandIn;
 using Protocols;
 using Xunit;
 
@@ -67,6 +68,23 @@ namespace Modem2SIM.Tests
                     Thread.Sleep(50);
                 Assert.Equal(new byte[] { 4, 0 }, ModemList);
                 Assert.True(SearchComplete[0]);
+            }
+        }
+
+        [Fact]
+        public void Job3_ThreadFindAsksCheckModeAgainWhenTheAnswerIsLost()
+        {
+            using (var pty = new PtyPort())
+            {
+                var ism = new SimModem_Class("ISM", null);
+                // первый кадр (0x07) остаётся без ответа, дальше отвечает модем ISM
+                pty.ReplyLater(request => { Links_Class.StartSerial(pty.Name + ".modem", ism); return new byte[0]; });
+                byte[] ModemList = { 255 };
+                bool[] SearchComplete = { false };
+                new ThreadFind_Class(pty.Name, 0, ModemList, SearchComplete, 0, 0xD3, false);
+                for (int wait = 300; wait > 0 && ModemList[0] == 255; wait--)
+                    Thread.Sleep(50);
+                Assert.Equal(4, ModemList[0]);
             }
         }
 

@@ -53,9 +53,14 @@ namespace Protocols
         /// </summary>
         private byte FindModel()
         {
-            byte[] Data;
-            FIND.COMPortWriteMODBUS(0x07);
-            if (FIND.COMPortReadMODBUS(DefTimeOut, out Data) == 0 && Data.Length > 0)
+            byte[] Data = null;
+            byte StatusCode = 0xFF;
+            for (int K = 0; K < 3 && StatusCode != 0; K++)
+            {
+                FIND.COMPortWriteMODBUS(0x07);
+                StatusCode = FIND.COMPortReadMODBUS(DefTimeOut, out Data);
+            }
+            if (StatusCode == 0 && Data.Length > 0)
             {
                 if (Data[0] == 1)
                 {

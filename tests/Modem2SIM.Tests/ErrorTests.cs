@@ -1,10 +1,12 @@
 // Ошибки, на которых стоят задания: плохие начало, конец, заголовок, CRC, номер кадра в ответе
-// и коды ошибок модема (0x08 -> 13, 0x01 -> 11) в MODBUSCOM_Class, MODBUSTCP_Class, VTP_Class и Find_Class
+// и коды ошибок модема (0x08 -> 13, 0x01 -> 11) в MODBUSCOM_Class, MODBUSTCP_Class, VTP_Class и Find_Class;
+// обработчики приёма и таймера при повторных чтениях
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Commands;
 using ModemStandIn;
@@ -125,6 +127,43 @@ namespace Modem2SIM.Tests
                 CMD.RemoteMode = false;
                 server.Stop();
             }
+        }
+
+        private static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(owner);
+        }
+
+        /// <summary>Сколько раз подписаны обработчики handlers у порта или таймера читателя (поле field)</summary>
+        private static int Handlers(object reader, string field, string handlers)
+        {
+            return ((Delegate)Field(Field(reader, field), handlers)).GetInvocationList().Length;
+        }
+
+        [Fact]
+        public void ReadersSubscribeTheirHandlersOnlyOnce()
+        {
+            ModemCommandsClass CMD = Window.CMD();
+            var MODBUS = (MODBUSCOM_Class)Field(CMD, "MODBUS");
+            var AT = (AT_Class)Field(CMD, "AT");
+            var LAN = (MODBUSTCP_Class)Field(CMD, "LAN");
+            var FIND = new Find_Class();
+            byte[] Data = null;
+            string DataS = null;
+            for (int i = 0; i < 2; i++)                                   // без ответа: каждое чтение кончается тайм-аутом
+            {
+                MODBUS.COMPortRead(20, ref Data);
+                Window.VTP.COMPortRead(20, out Data);
+                AT.COMPortRead(20, false, ref DataS);
+                LAN.ReadTCP(20, out Data);
+                FIND.COMPortReadMODBUS(20, out Data);
+                FIND.COMPortReadVTP(20, out Data);
+                FIND.COMPortReadAT(20, false, out DataS);
+            }
+            foreach (object reader in new object[] { MODBUS, Window.VTP, AT, FIND })
+                Assert.Equal(1, Handlers(reader, "_serialPort", "_dataReceived"));
+            foreach (object reader in new object[] { MODBUS, Window.VTP, AT, LAN, FIND })
+                Assert.Equal(1, Handlers(reader, "WatchdogTimer", "_onIntervalElapsed"));
         }
     }
 }

@@ -15,8 +15,8 @@ namespace Protocols
         private byte[] stopByte = { 0xc1 };
         private byte[] DataBuffer;                         // buffer for receive data
         public byte[] TitleToModem = { 0xd3, 0xd3 };               // Title to modem
-        private byte TimeOut = 0xFF;
-        private bool DataReceived = false;
+        private volatile byte TimeOut = 0xFF;               // set by the timer thread
+        private volatile bool DataReceived = false;         // set by the port's event thread
         // Watchdog timer
         System.Timers.Timer WatchdogTimer = new System.Timers.Timer();
 
@@ -180,9 +180,11 @@ namespace Protocols
             // Creating time out for read data
             WatchdogTimer.AutoReset = true;
             WatchdogTimer.Interval = TimeWait;
+            WatchdogTimer.Elapsed -= new ElapsedEventHandler(TimeOutAction);    // subscribed once, not on every read
             WatchdogTimer.Elapsed += new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Start();
             // Creating subscrite for read event from port
+            _serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
             // Waiting when already have dat from Modem or time out
             while (!DataReceived)

@@ -229,6 +229,7 @@ namespace Protocols
             // Creating time out for read data
             WatchdogTimer.AutoReset = true;
             WatchdogTimer.Interval = TimeWait;
+            WatchdogTimer.Elapsed -= new ElapsedEventHandler(TimeOutAction);    // subscribed once, not on every read
             WatchdogTimer.Elapsed += new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Start();
             // Waiting when already have dat from Modem or time out
@@ -422,7 +423,7 @@ namespace Protocols
         public byte[] function = { 0xd3 };
         public byte[] serial = new byte[4];
         private byte[] broadcastAddr = { 0xFF, 0xFF };
-        private byte TimeOut = 0xFF;
+        private volatile byte TimeOut = 0xFF;
         private bool dataReceived = false;
         private System.Timers.Timer WatchdogTimer = new System.Timers.Timer();
         private TcpClient tcpСlient = new TcpClient();

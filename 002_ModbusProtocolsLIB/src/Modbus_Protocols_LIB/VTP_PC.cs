@@ -16,8 +16,8 @@ namespace Protocols
         private byte[] TitleToModem = {0x20, 0x03, 0x73},
                         TitleFromModem = {0x20, 0x83, 0x73};
         private byte CommandCount = 0;
-        private byte TimeOut = 0xFF;
-        private bool DataReceived = false;
+        private volatile byte TimeOut = 0xFF;               // set by the timer thread
+        private volatile bool DataReceived = false;         // set by the port's event thread
         // Watchdog timer
         System.Timers.Timer WatchdogTimer = new System.Timers.Timer();
         public VTP_Class()
@@ -249,9 +249,11 @@ namespace Protocols
             // Creating time out for read data
             WatchdogTimer.AutoReset = true;
             WatchdogTimer.Interval = TimeWait;
+            WatchdogTimer.Elapsed -= new ElapsedEventHandler(TimeOutAction);    // subscribed once, not on every read
             WatchdogTimer.Elapsed += new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Start();
             // Creating subscrite for read event from port
+            _serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
             // Waiting when already have dat from Modem or time out
             while (!DataReceived)

@@ -11,8 +11,8 @@ namespace Protocols
     public class Find_Class
     {
         private SerialPort _serialPort = new SerialPort();
-        private byte TimeOut = 0xFF;
-        private bool DataReceived = false; 
+        private volatile byte TimeOut = 0xFF;
+        private volatile bool DataReceived = false; 
         private byte[] DataBuffer;
 
         private System.Timers.Timer WatchdogTimer = new System.Timers.Timer();
@@ -221,8 +221,10 @@ namespace Protocols
 
             WatchdogTimer.AutoReset = true;
             WatchdogTimer.Interval = TimeWait;
+            WatchdogTimer.Elapsed -= new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Elapsed += new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Start();
+            _serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
 
 
@@ -385,8 +387,10 @@ namespace Protocols
 
             WatchdogTimer.AutoReset = true;
             WatchdogTimer.Interval = TimeWait;
+            WatchdogTimer.Elapsed -= new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Elapsed += new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Start();
+            _serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
 
 
@@ -635,8 +639,10 @@ namespace Protocols
 
             WatchdogTimer.AutoReset = true;
             WatchdogTimer.Interval = TimeWait;
+            WatchdogTimer.Elapsed -= new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Elapsed += new ElapsedEventHandler(TimeOutAction);
             WatchdogTimer.Start();
+            _serialPort.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
 
 

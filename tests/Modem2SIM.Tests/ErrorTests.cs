@@ -1,6 +1,6 @@
 // Ошибки, на которых стоят задания: плохие начало, конец, заголовок, CRC, номер кадра в ответе
 // и коды ошибок модема (0x08 -> 13, 0x01 -> 11) в MODBUSCOM_Class, MODBUSTCP_Class, VTP_Class и Find_Class;
-// обработчики приёма и таймера при повторных чтениях
+// ответ сервера двумя сегментами, обработчики приёма и таймера при повторных чтениях
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -96,6 +96,7 @@ namespace Modem2SIM.Tests
         [InlineData("crc", 5)]
         [InlineData("err08", 13)]
         [InlineData("err01", 11)]
+        [InlineData("split", 0)]        // верный ответ без данных двумя сегментами TCP: кадр собран, "нет данных" - 0x100
         public void ServerReaderRejectsBadAnswersAndMapsModemErrors(string fault, int code)
         {
             var server = new TcpListener(IPAddress.Loopback, 0);
@@ -108,7 +109,10 @@ namespace Modem2SIM.Tests
                     var request = new List<byte>();
                     while (!request.Contains(0xC1)) request.Add((byte)stream.ReadByte());
                     byte[] a = Answer(request.ToArray(), "TCP", fault);
-                    stream.Write(a, 0, a.Length);
+                    int part = fault == "split" ? a.Length / 2 : a.Length;      // "split": вторая половина через 300 мс
+                    stream.Write(a, 0, part);
+                    Thread.Sleep(fault == "split" ? 300 : 0);
+                    stream.Write(a, part, a.Length - part);
                     Thread.Sleep(500);
                 }
             }).Start();

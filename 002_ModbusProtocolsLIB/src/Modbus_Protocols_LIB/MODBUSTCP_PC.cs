@@ -134,6 +134,7 @@ namespace Protocols
         private void ReceiveRun()
         {
             netStopped = false;
+            byte[] frameBuffer = new byte[0];                   // frame received in parts so far
             while (true)
             {
                 try
@@ -142,7 +143,10 @@ namespace Protocols
                     {
                         byte[] myReadBuffer = new byte[tcpСlient.Available];
                         netStream.Read(myReadBuffer, 0, myReadBuffer.Length);
-                        dataBuffer = myReadBuffer;
+                        if (myReadBuffer[0] == startByte[0])
+                            frameBuffer = new byte[0];                  // a new frame begins
+                        frameBuffer = ConcatArrays(frameBuffer, myReadBuffer);
+                        dataBuffer = frameBuffer;
                     }
                     Thread.Sleep(100);
                 }
@@ -238,10 +242,12 @@ namespace Protocols
                 if (TimeOut == 0)
                 {
                     WatchdogTimer.Stop();
-                    return _err(6); // no answer
+                    if (dataBuffer.Length <= 1)
+                        return _err(6); // no answer
+                    break;              // a part of a frame only: checked below
                 }
-                if (dataBuffer.Length > 1)
-                { dataReceived = true; }
+                if (dataBuffer.Length > 1 && dataBuffer[dataBuffer.Length - 1] == stopByte[0])
+                { dataReceived = true; }        // the whole frame, up to its stop byte
             }
             WatchdogTimer.Stop();
             // Analising and restoring replace

@@ -1,12 +1,13 @@
 // Ошибки, на которых стоят задания: плохие начало, конец, заголовок, CRC, номер кадра в ответе
 // и коды ошибок модема (0x08 -> 13, 0x01 -> 11) в MODBUSCOM_Class, MODBUSTCP_Class, VTP_Class и Find_Class;
-// ответ сервера двумя сегментами, обработчики приёма и таймера при повторных чтениях
+// ответ сервера двумя сегментами, ERROR вместо OK в AT, обработчики приёма и таймера при повторных чтениях
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using Commands;
 using ModemStandIn;
@@ -130,6 +131,34 @@ namespace Modem2SIM.Tests
                 CMD.Disconnect();
                 CMD.RemoteMode = false;
                 server.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData("AT")]
+        [InlineData("FindAT")]
+        public void AtReadersTakeOnlyOkAsConfirmation(string reader)
+        {
+            using (var pty = new PtyPort())
+            {
+                // ERROR на первую команду; чуть позже, чем читатель подпишется на приём после записи
+                pty.ReplyLater(request => { Thread.Sleep(50); return Encoding.ASCII.GetBytes("ERROR\r\n> "); }, 0x0D);
+                if (reader == "AT")
+                {
+                    ModemCommandsClass CMD = Window.CMD();
+                    CMD.InitCOMPortModem1xSIM(pty.Name, 115200, 8, 1, 0);
+                    Assert.Equal(0x507, CMD.SaveModem1xSIMConfiguration(new ModemCommandsClass.Modem1xSIMConfiguration()));
+                    CMD.CloseCOMPortModem1xSIM();
+                }
+                else
+                {
+                    var FIND = new Find_Class();
+                    FIND.InitCOMPort(pty.Name, 115200, 8, 1, 0);
+                    FIND.COMPortWriteAT("PIN=1234", true);
+                    string DataS;
+                    Assert.Equal(7, FIND.COMPortReadAT(350, true, out DataS));
+                    FIND.CloseCOMPort();
+                }
             }
         }
 

@@ -38,13 +38,13 @@ namespace Modem2SIM.Tests
             }
         }
 
-        /// <summary>Ждёт кадр запроса на другом конце и отвечает тем, что построит answer</summary>
-        public void ReplyLater(Func<byte[], byte[]> answer)
+        /// <summary>Ждёт запрос на другом конце (до байта end: C1 кадра, CR команды AT) и отвечает тем, что построит answer</summary>
+        public void ReplyLater(Func<byte[], byte[]> answer, byte end = 0xC1)
         {
             new Thread(() =>
             {
                 var request = new List<byte>();
-                while (!request.Contains(0xC1)) request.Add((byte)Other.ReadByte());
+                while (!request.Contains(end)) request.Add((byte)Other.ReadByte());
                 byte[] a = answer(request.ToArray());
                 Other.Write(a, 0, a.Length);
             }).Start();

@@ -258,7 +258,7 @@ namespace Protocols
                     return _err(result);
                 }
                 Data = Data.Remove(Data.Length - 2, 2);
-                if ((Confirm) && Data[Data.Length - 1] != 'K' && Data[Data.Length - 2] != 'O')
+                if ((Confirm) && (Data[Data.Length - 1] != 'K' || Data[Data.Length - 2] != 'O'))
                 {
                     byte result = 0x07;
                     return _err(result);

@@ -1379,7 +1379,7 @@ namespace Modem2SIM
                                 CloseCOMPort();
                                 Thread.Sleep(50);
                                 parity = (parity == 0) ? (Byte)1 : (Byte)0;
-                                CMD.InitCOMPortModemWiFi(MODEM_PORT, 115200, 8, 1, parity);
+                                CMD.InitCOMPortModem2xSIM(MODEM_PORT, 115200, 8, 1, parity);
                                 if (!powerMessage)
                                 {
                                     powerMessage = true;
@@ -2713,10 +2713,10 @@ namespace Modem2SIM
                                 else break;
                                 i++;
                             }
+                            CMD.pbRefresh = 100;
                             this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                             {
                                 
-                                CMD.pbRefresh = 100;
                                 if (StatusCodeF != 0)
                                 {
                                     ErrorLog(StatusCodeF);
@@ -2793,9 +2793,9 @@ namespace Modem2SIM
                                 i++;
                             }
 
+                            CMD.pbRefresh = 100;
                             this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                             {
-                                CMD.pbRefresh = 100;
                                 if (StatusCodeF != 0)
                                 {
                                     ErrorLog(StatusCodeF);
@@ -2865,9 +2865,9 @@ namespace Modem2SIM
                                 i++;
                             }
 
+                            CMD.pbRefresh = 100;
                             this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                             {
-                                CMD.pbRefresh = 100;
                                 if (StatusCodeF != 0)
                                 {
                                     ErrorLog(StatusCodeF);

@@ -24,7 +24,7 @@ namespace Protocols
         {
             try
             {
-                if (tcpСlient.Connected)
+                if (tcpClient.Connected)
                 {
                     return 0;
                 }
@@ -100,13 +100,13 @@ namespace Protocols
                 Int32 port = Int32.Parse(_port);
                 try
                 {
-                    if (!tcpСlient.Connected)
-                        tcpСlient = new TcpClient();
+                    if (!tcpClient.Connected)
+                        tcpClient = new TcpClient();
                 }
-                catch{tcpСlient = new TcpClient();}
-                try{tcpСlient.Connect(ipAddress, port);}
+                catch{tcpClient = new TcpClient();}
+                try{tcpClient.Connect(ipAddress, port);}
                 catch { return 36; }
-                netStream = tcpСlient.GetStream();
+                netStream = tcpClient.GetStream();
                 _ipDef = _ipAddr;
                 _portDef = _port;
                 Thread ThreadRec = new Thread(ReceiveRun);      // creating thread for receive modem data
@@ -124,8 +124,8 @@ namespace Protocols
         {
             if (netStream != null)
                 netStream.Close();
-            if (tcpСlient != null)
-                tcpСlient.Close();
+            if (tcpClient != null)
+                tcpClient.Close();
             stopNetwork = true;
         }
         /// <summary>
@@ -141,7 +141,7 @@ namespace Protocols
                 {
                     while (netStream.DataAvailable)
                     {
-                        byte[] myReadBuffer = new byte[tcpСlient.Available];
+                        byte[] myReadBuffer = new byte[tcpClient.Available];
                         netStream.Read(myReadBuffer, 0, myReadBuffer.Length);
                         if (myReadBuffer[0] == startByte[0])
                             frameBuffer = new byte[0];                  // a new frame begins
@@ -432,7 +432,7 @@ namespace Protocols
         private volatile byte TimeOut = 0xFF;
         private bool dataReceived = false;
         private System.Timers.Timer WatchdogTimer = new System.Timers.Timer();
-        private TcpClient tcpСlient = new TcpClient();
+        private TcpClient tcpClient = new TcpClient();
         private bool netStopped = true;
 
     }

@@ -128,7 +128,7 @@ namespace Modem2SIM
         /// <summary>
         /// Информации для формирования ИУ
         /// </summary>
-        private   Byte         ModemModel      = 0;                                                  // 2 / 1
+        private   Byte         ModemModel      = MODE_AUTO;                                          // 2 / 1
         private   String       MODEM_PORT      = "";                                                 // COM-порт
         private   Boolean      lockOperations  = false;                                              // Блокировка операций
         private   Boolean      ChangeRemoteAddr= false;                                              // Изменились параменты подключения к серверу
@@ -158,7 +158,7 @@ namespace Modem2SIM
 
         #region RemoteConnect
         private   String       ipRemote        = "";                                                  // SERVER IP
-        private   String       potrRemote      = "";                                                  // SERVER PORT
+        private   String       portRemote      = "";                                                  // SERVER PORT
         private   String       addrRemote      = "";                                                  // IMEI
         private   String       timeoutRemote   = "";                                                  // TIMEOUT
         #endregion
@@ -212,10 +212,7 @@ namespace Modem2SIM
                 ComboBoxCOMPort.SelectedIndex = 0;
                 MODEM_PORT = ComboBoxCOMPort.Text;
 
-                int ProductName = Environment.OSVersion.Version.Major;
-                int ProductVersion  = Environment.OSVersion.Version.Minor;
-
-                if (ProductName == 5)
+                if (Environment.OSVersion.Version.Major == 5)
                 {
                     imgPort.Width = 36;
                     imgPort.Height = 36;
@@ -290,12 +287,12 @@ namespace Modem2SIM
                 lockOperations = true;
                 if (CMD.CheckConnect() != 0 || ChangeRemoteAddr)
                 {
-                    res = CMD.RemoteServerConnect(ipRemote, potrRemote);
+                    res = CMD.RemoteServerConnect(ipRemote, portRemote);
                 }
                 if (res != 0)
                 {
                     res = CMD.Disconnect();
-                    res = CMD.RemoteServerConnect(ipRemote, potrRemote);
+                    res = CMD.RemoteServerConnect(ipRemote, portRemote);
                 }
                 this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
@@ -328,10 +325,10 @@ namespace Modem2SIM
             btnConnectModemRemote.IsEnabled = false;
             
             ipRemote     = TextBoxIP.Text;
-            potrRemote   = TextBoxPort.Text;
+            portRemote   = TextBoxPort.Text;
 
             // Определить IP-адрес сервера подключения по IP-адресу или строке Url-адреса
-            if (!GetConnecionIPAddress(ipRemote, out ipRemote))
+            if (!GetConnectionIPAddress(ipRemote, out ipRemote))
             {
                 StatusMessage("Неверный адрес сервера!", 2);
                 btnConnectServer.IsEnabled = true;
@@ -340,7 +337,7 @@ namespace Modem2SIM
             {
                 try
                 {
-                    Convert.ToInt32(potrRemote);
+                    Convert.ToInt32(portRemote);
                 }
                 catch
                 {
@@ -1282,7 +1279,7 @@ namespace Modem2SIM
         /// <returns>0 - выполнено, 1 - COM-порт недоступен, 31/32 - обнаружен модем другого типа</returns>
         private Byte ConnectModem(String MODEM_PORT)
         {
-            Byte parity;
+            Byte dtrRts;
             Boolean powerMessage;
             Int32 attempt, retry;
             try
@@ -1318,7 +1315,7 @@ namespace Modem2SIM
                                 ProgressBarRefresh(1);
                                 break;
                             }
-                            parity = 1;
+                            dtrRts = 1;
                             for (attempt = 0; attempt < 5; attempt++)
                             {
                                 ProgressBarRefresh(1);
@@ -1331,8 +1328,8 @@ namespace Modem2SIM
 
                                 CloseCOMPort();
                                 Thread.Sleep(50);
-                                parity = (parity == 0) ? (Byte)1 : (Byte)0;
-                                CMD.InitCOMPortModem1xSIM(MODEM_PORT, 115200, 8, 1, parity);
+                                dtrRts = (dtrRts == 0) ? (Byte)1 : (Byte)0;
+                                CMD.InitCOMPortModem1xSIM(MODEM_PORT, 115200, 8, 1, dtrRts);
                                 if (!powerMessage)
                                 {
                                     powerMessage = true;
@@ -1364,7 +1361,7 @@ namespace Modem2SIM
                                 return 1;
                             }
                             Thread.Sleep(50);
-                            parity = 1;
+                            dtrRts = 1;
                             for (attempt = 0; attempt < 5; attempt++)
                             {
                                 ProgressBarRefresh(1);
@@ -1378,8 +1375,8 @@ namespace Modem2SIM
 
                                 CloseCOMPort();
                                 Thread.Sleep(50);
-                                parity = (parity == 0) ? (Byte)1 : (Byte)0;
-                                CMD.InitCOMPortModem2xSIM(MODEM_PORT, 115200, 8, 1, parity);
+                                dtrRts = (dtrRts == 0) ? (Byte)1 : (Byte)0;
+                                CMD.InitCOMPortModem2xSIM(MODEM_PORT, 115200, 8, 1, dtrRts);
                                 if (!powerMessage)
                                 {
                                     powerMessage = true;
@@ -1412,7 +1409,7 @@ namespace Modem2SIM
                                 return 1;
                             }
                             Thread.Sleep(50);
-                            parity = 1;
+                            dtrRts = 1;
                             for (attempt = 0; attempt < 5; attempt++)
                             {
                                 ProgressBarRefresh(1);
@@ -1426,8 +1423,8 @@ namespace Modem2SIM
 
                                 CloseCOMPort();
                                 Thread.Sleep(50);
-                                parity = (parity == 0) ? (Byte)1 : (Byte)0;
-                                CMD.InitCOMPortModemWiFi(MODEM_PORT, 115200, 8, 1, parity);
+                                dtrRts = (dtrRts == 0) ? (Byte)1 : (Byte)0;
+                                CMD.InitCOMPortModemWiFi(MODEM_PORT, 115200, 8, 1, dtrRts);
                                 if (!powerMessage)
                                 {
                                     powerMessage = true;
@@ -1460,7 +1457,7 @@ namespace Modem2SIM
                                 return 1;
                             }
                             Thread.Sleep(50);
-                            parity = 1;
+                            dtrRts = 1;
                             for (attempt = 0; attempt < 5; attempt++)
                             {
                                 ProgressBarRefresh(1);
@@ -1474,8 +1471,8 @@ namespace Modem2SIM
 
                                 CloseCOMPort();
                                 Thread.Sleep(50);
-                                parity = (parity == 0) ? (Byte)1 : (Byte)0;
-                                CMD.InitCOMPortModemISM(MODEM_PORT, 115200, 8, 1, parity);
+                                dtrRts = (dtrRts == 0) ? (Byte)1 : (Byte)0;
+                                CMD.InitCOMPortModemISM(MODEM_PORT, 115200, 8, 1, dtrRts);
                                 if (!powerMessage)
                                 {
                                     powerMessage = true;
@@ -1496,7 +1493,7 @@ namespace Modem2SIM
                 if (StatusCodeF != 0)
                 {
                     ComboBoxModel.IsEnabled = true;
-                    if (ComboBoxModel.SelectedIndex != 0)
+                    if (ComboBoxModel.SelectedIndex != MODE_AUTO)
                     {
                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                         {
@@ -1698,7 +1695,7 @@ namespace Modem2SIM
                             imgUpModem.Opacity = 1;
                             btnOpenFile.IsEnabled = true;
                             imgOpenFile.Opacity = 1;
-                            ComboBoxModel.SelectedIndex = 1;
+                            ComboBoxModel.SelectedIndex = MODE_1xSIM;
                             ComboBoxModel.IsEnabled = false;
                             ComboBoxCOMPort.IsEnabled = false;
                             StatusMessage("Модем подключен", 0);
@@ -1737,7 +1734,7 @@ namespace Modem2SIM
                             btnOpenFileRemote.IsEnabled = true;
                             imgOpenFileRemote.Opacity = 1;
                             imgUpModemRemote.Opacity = 1;
-                            ComboBoxModel.SelectedIndex = 2;
+                            ComboBoxModel.SelectedIndex = MODE_2xSIM;
                             ComboBoxModel.IsEnabled = false;
                             ComboBoxCOMPort.IsEnabled = false;
                             StatusMessage("Модем подключен", 0);
@@ -1776,7 +1773,7 @@ namespace Modem2SIM
                             btnOpenFileRemote.IsEnabled = true;
                             imgOpenFileRemote.Opacity = 1;
                             imgUpModemRemote.Opacity = 1;
-                            ComboBoxModel.SelectedIndex = 3;
+                            ComboBoxModel.SelectedIndex = MODE_WIFI;
                             ComboBoxModel.IsEnabled = false;
                             ComboBoxCOMPort.IsEnabled = false;
                             StatusMessage("Модем подключен", 0);
@@ -1818,7 +1815,7 @@ namespace Modem2SIM
                             btnOpenFileRemote.IsEnabled = true;
                             imgOpenFileRemote.Opacity = 1;
                             imgUpModemRemote.Opacity = 1;
-                            ComboBoxModel.SelectedIndex = 4;
+                            ComboBoxModel.SelectedIndex = MODE_ISM;
                             ComboBoxModel.IsEnabled = false;
                             ComboBoxCOMPort.IsEnabled = false;
                             StatusMessage("Модем подключен", 0);
@@ -2338,8 +2335,7 @@ namespace Modem2SIM
                 }
                 TMPModem2xSIMConfiguration.UPDM = Convert.ToString(expWIFIUPDM.SelectedIndex);
                 TMPModem2xSIMConfiguration.UPDP = Convert.ToString(expWIFIUPDP.SelectedIndex);
-                DateTime d = DateTime.Now;
-                TMPModem2xSIMConfiguration.TRDC = d.ToString("dd.MM.yyyy", CultureInfo.GetCultureInfo("ru-RU"));
+                TMPModem2xSIMConfiguration.TRDC = DateTime.Now.ToString("dd.MM.yyyy", CultureInfo.GetCultureInfo("ru-RU"));
                 FieldInfo[] fCurrent = TMPModem2xSIMConfiguration.GetType().GetFields();
                 FieldInfo[] fNew = Modem2xSIMConfiguration.GetType().GetFields();
                 Array.Resize(ref CMD.ChangeParams, fCurrent.Length);
@@ -2647,7 +2643,7 @@ namespace Modem2SIM
                 DownloadData = false;
                 switch (ModemModel)
                 {
-                    case 1:
+                    case MODE_1xSIM:
                         {
                             if (!CMD.CheckConnect1xSIM()) ConnectModem(MODEM_PORT);
                             i = 0;
@@ -2681,7 +2677,7 @@ namespace Modem2SIM
                             StatusMessage("Конфигурация модема", 0);
                             break;
                         }
-                    case 2:
+                    case MODE_2xSIM:
                         {
                             if (!CMD.RemoteMode)
                             {
@@ -2760,7 +2756,7 @@ namespace Modem2SIM
 
                             break;
                         }
-                    case 3:
+                    case MODE_WIFI:
                         {
                             if (!CMD.RemoteMode)
                             {
@@ -2832,7 +2828,7 @@ namespace Modem2SIM
                             }));
                             break;
                         }
-                    case 4:
+                    case MODE_ISM:
                         {
                             if (!CMD.RemoteMode)
                             {
@@ -2916,22 +2912,22 @@ namespace Modem2SIM
             {
                 switch (ModemModel)
                 {
-                    case 1:
+                    case MODE_1xSIM:
                         {
                             SaveConfiguration1xSIM();
                             break;
                         }
-                    case 2:
+                    case MODE_2xSIM:
                         {
                             SaveConfiguration2xSIM();
                             break;
                         }
-                    case 3:
+                    case MODE_WIFI:
                         {
                             SaveConfigurationWiFi();
                             break;
                         }
-                    case 4:
+                    case MODE_ISM:
                         {
                             SaveConfigurationISM();
                             break;
@@ -3485,27 +3481,27 @@ namespace Modem2SIM
         {
             switch (ModemModel)
             {
-                case 0:
+                case MODE_AUTO:
                     {
                         CMD.CloseCOMPortModemFind();
                         break;
                     }
-                case 1:
+                case MODE_1xSIM:
                     {
                         CMD.CloseCOMPortModem1xSIM();
                         break;
                     }
-                case 2:
+                case MODE_2xSIM:
                     {
                         CMD.CloseCOMPortModem2xSIM();
                         break;
                     }
-                case 3:
+                case MODE_WIFI:
                     {
                         CMD.CloseCOMPortModemWiFi();
                         break;
                     }
-                case 4:
+                case MODE_ISM:
                     {
                         CMD.CloseCOMPortModemISM();
                         break;
@@ -3645,7 +3641,7 @@ namespace Modem2SIM
         #endregion
 
         #region GetIP
-        private Boolean GetConnecionIPAddress(String serverIPOrNameOrURL, out string strIPAddress)
+        private Boolean GetConnectionIPAddress(String serverIPOrNameOrURL, out string strIPAddress)
         {
             Boolean toReturn = false;
             IPHostEntry host = null;

@@ -48,7 +48,7 @@ namespace Modem2SIM
                 xmlWriter.Flush();
                 xmlWriter.Close();
             }
-            catch (Exception ex) { return Convert.ToByte(0x21); }
+            catch { return 0x21; }
             return 0;
         }
         public byte Save2xSIMConfiguration(string ConfigurationXMLFileName, ModemCommandsClass.Modem2xSIMConfiguration Configuration)
@@ -108,7 +108,7 @@ namespace Modem2SIM
                 xmlWriter.Flush();
                 xmlWriter.Close();
             }
-            catch (Exception ex) { return Convert.ToByte(0x21); }
+            catch { return 0x21; }
             return 0;
         }
         public byte SaveWiFiConfiguration(string ConfigurationXMLFileName, ModemCommandsClass.ModemWiFiConfiguration Configuration)
@@ -164,7 +164,7 @@ namespace Modem2SIM
                 xmlWriter.Flush();
                 xmlWriter.Close();
             }
-            catch (Exception ex) { return Convert.ToByte(0x21); }
+            catch { return 0x21; }
             return 0;
         }
         public byte SaveISMConfiguration(string ConfigurationXMLFileName, ModemCommandsClass.ModemISMConfiguration Configuration)
@@ -189,7 +189,7 @@ namespace Modem2SIM
                 xmlWriter.Flush();
                 xmlWriter.Close();
             }
-            catch (Exception ex) { return Convert.ToByte(0x21); }
+            catch { return 0x21; }
             return 0;
         }
 

@@ -28,8 +28,6 @@ namespace Protocols
         
         public byte InitCOMPort(string _PortName, int _BaudRate, int _DataBits, int _StopBits, int _DtrRts)
         {
-            byte result;
-            
             
             try
             {
@@ -56,8 +54,7 @@ namespace Protocols
             }
             catch
             {
-                result = 25;
-                return _err(result);
+                return _err(25);
             }
 
             try
@@ -65,15 +62,13 @@ namespace Protocols
                 _serialPort.Open();
                 if (!_serialPort.IsOpen)
                 {
-                    result = 25;
-                    return _err(result);
+                    return _err(25);
                 }
                 
             }
             catch
             {
-                result = 25;
-                return _err(result);
+                return _err(25);
             };
             
             return _err(0x00);
@@ -99,8 +94,7 @@ namespace Protocols
             }
             catch
             {
-                byte result = 0x18;
-                return _err(result);
+                return _err(0x18);
             }
             
         }
@@ -134,8 +128,7 @@ namespace Protocols
                 if (TimeOut == 0)
                 {
                     WatchdogTimer.Stop();
-                    byte result = 0x06;
-                    return _err(result);
+                    return _err(0x06);
                 }
             }
             WatchdogTimer.Stop();
@@ -157,14 +150,12 @@ namespace Protocols
                 Data = System.Text.Encoding.ASCII.GetString(_buffer);
                 if ((Data[Data.Length - 1] != '>') && (Data[Data.Length - 2] != '>'))
                 {
-                    byte result = 0x07;
-                    return _err(result);
+                    return _err(0x07);
                 }
                 Data = Data.Remove(Data.Length - 2, 2);
                 if ((Confirm) && (Data[Data.Length - 1] != 'K' || Data[Data.Length - 2] != 'O'))
                 {
-                    byte result = 0x07;
-                    return _err(result);
+                    return _err(0x07);
                 }
                 if (Confirm)
                 {
@@ -173,8 +164,7 @@ namespace Protocols
             }
             catch
             {
-                byte result = 0xFF;
-                return _err(result);
+                return _err(0xFF);
             }
             return _err(0x00);
         }

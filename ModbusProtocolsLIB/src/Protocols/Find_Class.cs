@@ -19,7 +19,7 @@ namespace Protocols
         
         /// <summary> SLIP Служебные байты </summary>
         private byte[] startByte = new byte[] { 0xC0 };
-        private byte[] StoptByte = new byte[] { 0xC1 };
+        private byte[] stopByte = new byte[] { 0xC1 };
 
         private byte[] TitleToModemVTP = new byte[] { 0x20, 0x03, 0x73 };
         public byte[] TitleToModemMODBUS = new byte[] { 0xD3, 0xD3 };
@@ -39,8 +39,6 @@ namespace Protocols
         #region ============ ПРОЦЕДУРЫ ДЛЯ РАБОТЫ С COM-ПОРТОМ ============
         public byte InitCOMPort(string _PortName, int _BaudRate, int _DataBits, int _StopBits, int _DtrRts)
         {
-            byte result;
-
 
             try
             {
@@ -67,8 +65,7 @@ namespace Protocols
             }
             catch
             {
-                result = 25;
-                return _err(result);
+                return _err(25);
             }
 
             try
@@ -76,15 +73,13 @@ namespace Protocols
                 _serialPort.Open();
                 if (!_serialPort.IsOpen)
                 {
-                    result = 25;
-                    return _err(result);
+                    return _err(25);
                 }
 
             }
             catch
             {
-                result = 25;
-                return _err(result);
+                return _err(25);
             };
 
             return _err(0x00);
@@ -196,8 +191,7 @@ namespace Protocols
             }
             catch
             {
-                byte result = 0x18;
-                return _err(result);
+                return _err(0x18);
             }
 
         }
@@ -233,8 +227,7 @@ namespace Protocols
                 if (TimeOut == 0)
                 {
                     WatchdogTimer.Stop();
-                    byte result = 0x06;
-                    return _err(result);
+                    return _err(0x06);
                 }
             }
             WatchdogTimer.Stop();
@@ -254,14 +247,12 @@ namespace Protocols
                 Data = System.Text.Encoding.ASCII.GetString(_buffer);
                 if ((Data[Data.Length - 1] != '>') && (Data[Data.Length - 2] != '>'))
                 {
-                    byte result = 0x07;
-                    return _err(result);
+                    return _err(0x07);
                 }
                 Data = Data.Remove(Data.Length - 2, 2);
                 if ((Confirm) && (Data[Data.Length - 1] != 'K' || Data[Data.Length - 2] != 'O'))
                 {
-                    byte result = 0x07;
-                    return _err(result);
+                    return _err(0x07);
                 }
                 if (Confirm)
                 {
@@ -270,8 +261,7 @@ namespace Protocols
             }
             catch
             {
-                byte result = 0xFF;
-                return _err(result);
+                return _err(0xFF);
             }
             return _err(0x00);
         }
@@ -360,7 +350,7 @@ namespace Protocols
 
                 byte[] ArrayOfBytes3 = ConcatArrays(startByte,
                                                     ArrayOfBytesStuff,
-                                                    StoptByte);
+                                                    stopByte);
 
                 _serialPort.Write(ArrayOfBytes3, 0, ArrayOfBytes3.Length);
 
@@ -399,8 +389,7 @@ namespace Protocols
                 if (TimeOut == 0)
                 {
                     WatchdogTimer.Stop();
-                    byte result = 0x06;
-                    return _err(result);
+                    return _err(0x06);
                 }
             }
 
@@ -451,28 +440,24 @@ namespace Protocols
 
                 if (DataBuffer[0] != 0xC0)
                 {
-                    byte result = 0x01;
-                    return _err(result);
+                    return _err(0x01);
                 }
 
                 if (DataBuffer[DataBuffer.Length - 1] != 0xC1)
                 {
-                    byte result = 0x02;
-                    return _err(result);
+                    return _err(0x02);
                 }
 
                 if (DataBuffer[1] != TitleFromModemVTP[0] ||
                     DataBuffer[2] != TitleFromModemVTP[1] ||
                     DataBuffer[3] != TitleFromModemVTP[2])
                 {
-                    byte result = 0x03;
-                    return _err(result);
+                    return _err(0x03);
                 }
 
                 if (DataBuffer[4] != (byte)(CommandCount - 1))
                 {
-                    byte result = 0x04;
-                    return _err(result);
+                    return _err(0x04);
                 }
                 
                 //CRC
@@ -485,8 +470,7 @@ namespace Protocols
                                          DataBuffer[DataBuffer.Length - 2]);
                 if (SwapBytes(CalcCRCvtp(FrameData)) != CRC)
                 {
-                    byte result = 0x05;
-                    return _err(result);
+                    return _err(0x05);
                 }
 
                 //Code Error
@@ -510,14 +494,12 @@ namespace Protocols
                         case 0x41: DataBuffer[5] = 0x17; break;
                         default:   DataBuffer[5] = 0x01; break;
                     }
-                    byte result = DataBuffer[5];
-                    return _err(result);
+                    return _err(DataBuffer[5]);
                 }
             }
             catch
             {
-                byte result = 0x09;
-                return _err(result);
+                return _err(0x09);
             }
 
             try
@@ -530,8 +512,7 @@ namespace Protocols
             }
             catch
             {
-                byte result = 0x08;
-                return _err(result);
+                return _err(0x08);
             }
             return _err(0x00);
         }
@@ -612,7 +593,7 @@ namespace Protocols
 
                 byte[] ArrayOfBytes3 = ConcatArrays(startByte,
                                                     ArrayOfBytesStuff,
-                                                    StoptByte);
+                                                    stopByte);
 
                 _serialPort.Write(ArrayOfBytes3, 0, ArrayOfBytes3.Length);
 
@@ -651,8 +632,7 @@ namespace Protocols
                 if (TimeOut == 0)
                 {
                     WatchdogTimer.Stop();
-                    byte result = 0x06;
-                    return _err(result);
+                    return _err(0x06);
                 }
             }
             WatchdogTimer.Stop();
@@ -702,21 +682,18 @@ namespace Protocols
 
                 if (DataBuffer[0] != 0xC0)
                 {
-                    byte result = 0x01;
-                    return _err(result);
+                    return _err(0x01);
                 }
 
                 if (DataBuffer[DataBuffer.Length - 1] != 0xC1)
                 {
-                    byte result = 0x02;
-                    return _err(result);
+                    return _err(0x02);
                 }
 
                 if (DataBuffer[1] != TitleToModemMODBUS[0] || 
                     DataBuffer[2] != TitleToModemMODBUS[1])
                 {
-                    byte result = 0x03;
-                    return _err(result);
+                    return _err(0x03);
                 }
 
                 //CRC
@@ -729,8 +706,7 @@ namespace Protocols
                 
                 if (CalcCRCmodbus(FrameData) != CRC)
                 {
-                    byte result = 0x05;
-                    return _err(result);
+                    return _err(0x05);
                 }
 
                 //Code Error
@@ -756,14 +732,12 @@ namespace Protocols
                         case 0x14: DataBuffer[4] = 0x1C; break;
                         default: DataBuffer[4] = 0x01; break;
                     }
-                    byte result = DataBuffer[4];
-                    return _err(result);
+                    return _err(DataBuffer[4]);
                 }
             }
             catch
             {
-                byte result = 0x09;
-                return _err(result);
+                return _err(0x09);
             }
 
             try
@@ -776,8 +750,7 @@ namespace Protocols
             }
             catch
             {
-                byte result = 0x08;
-                return _err(result);
+                return _err(0x08);
             }
             return _err(0x00);
         }

@@ -1789,8 +1789,8 @@ namespace Commands
 
             for (int i = 0; i < 32; i++)
             {
-                bool mk_val = ((ModemKey & (1 << key1[i])) == 0) ? false : true;
-                bool pk_val = ((PCKey & (1 << key2[i])) == 0) ? false : true;
+                bool mk_val = (ModemKey & (1 << key1[i])) != 0;
+                bool pk_val = (PCKey & (1 << key2[i])) != 0;
                 if (mk_val ^ pk_val)
                     Ret |= (1 << i);
             }
@@ -1809,9 +1809,7 @@ namespace Commands
         }
         private static UInt16 SwapBytes(UInt16 src)
         {
-            var res = src << 8;
-            var res2 = src >> 8;
-            return (UInt16)((UInt16)res | res2);
+            return (UInt16)((src << 8) | (src >> 8));
         }
         private UInt16 _err(byte he = 0x00, byte le = 0x00)
         {

@@ -47,7 +47,7 @@ namespace Protocols
         }
         private static UInt16 SwapBytes(UInt16 src)
         {
-            return (UInt16)(((((uint)src) << 8) & 0xFF00) | (src >> 8));
+            return (UInt16)(((src << 8) & 0xFF00) | (src >> 8));
         }
         /// <summary>
         /// Error code
@@ -275,8 +275,7 @@ namespace Protocols
                     Array.Resize(ref replaceData, kk);
                     if (DataBuffer[i] == 219)
                     {
-                        byte t = (byte)DataBuffer[i + 1];
-                        switch (t)
+                        switch (DataBuffer[i + 1])
                         {
                             case 220:  // DB DC to C0
                                 replaceData[kk - 1] = 192;

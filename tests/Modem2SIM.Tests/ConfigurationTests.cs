@@ -1,4 +1,4 @@
-// Задания 4 и 5: чтение конфигурации, запись изменённых полей (или всех после открытия файла), сохранение, сброс, повторное чтение
+// Чтение конфигурации, запись изменённых полей (или всех после открытия файла), сохранение, сброс, повторное чтение
 using System.Text;
 using Commands;
 using Xunit;
@@ -16,7 +16,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job4And5_2xSIM4G_WritesChangedFieldsAndLteRange()
+        public void Modem2xSIM4G_ReadsAndWritesChangedFieldsAndLteRange()
         {
             using (var pty = new PtyPort("2xSIM", "Модем 2xSIM 4G"))
             {
@@ -55,7 +55,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job4_GprsModelHasNoGpsAndNoLteRange()
+        public void GprsModelHasNoGpsAndNoLteRange()
         {
             using (var pty = new PtyPort("2xSIM", "Модем GPRS 2xSIM"))
             {
@@ -71,7 +71,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job4And5_WiFi()
+        public void WiFi_ReadsAndWritesChangedFields()
         {
             using (var pty = new PtyPort("Wi-Fi"))
             {
@@ -98,7 +98,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job4And5_ISM()
+        public void ISM_ReadsAndWritesChangedFields()
         {
             using (var pty = new PtyPort("ISM"))
             {
@@ -120,7 +120,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job4And5_1xSIM()
+        public void Modem1xSIM_ReadsAndWritesConfiguration()
         {
             using (var pty = new PtyPort("1xSIM"))
             {

@@ -1,4 +1,4 @@
-// Задания 2, 3, 11, 15: подключение к модему, поиск на COM-портах, адрес в кадре, обмен ВТП
+// Подключение к модему, поиск на COM-портах, адрес в кадре, обмен ВТП
 using System.Threading;
 using Commands;
 using ModemStandIn;
@@ -14,7 +14,7 @@ namespace Modem2SIM.Tests
         [InlineData(2, "2xSIM", "Модем 2xSIM 4G")]
         [InlineData(3, "Wi-Fi", "Модем Wi-Fi")]
         [InlineData(4, "ISM", "Модем ISM")]
-        public void Job2_ConnectsLocallyToEachModel(byte model, string modemModel, string name)
+        public void ConnectsLocallyToEachModel(byte model, string modemModel, string name)
         {
             using (var pty = new PtyPort(modemModel))
             {
@@ -33,7 +33,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job2_AnotherModelOrNoModemIsReported()
+        public void AnotherModelOrNoModemIsReported()
         {
             var CMD = Window.CMD();
             using (var wifi = new PtyPort("Wi-Fi"))
@@ -55,7 +55,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job3_ThreadFindTellsTheModelOnEachPort()
+        public void ThreadFindTellsTheModelOnEachPort()
         {
             using (var ism = new PtyPort("ISM"))
             using (var silent = new PtyPort())
@@ -72,7 +72,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job3_ThreadFindAsksCheckModeAgainWhenTheAnswerIsLost()
+        public void ThreadFindAsksCheckModeAgainWhenTheAnswerIsLost()
         {
             using (var pty = new PtyPort())
             {
@@ -89,7 +89,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job11_AddressCheckBoxPutsAddressOneInFrames()
+        public void AddressCheckBoxPutsAddressOneInFrames()
         {
             using (var pty = new PtyPort("2xSIM"))
             {
@@ -106,7 +106,7 @@ namespace Modem2SIM.Tests
         }
 
         [Fact]
-        public void Job15_VtpExchangeFramesCommandAndChecksAnswer()
+        public void VtpExchangeFramesCommandAndChecksAnswer()
         {
             using (var pty = new PtyPort("ISM"))
             {

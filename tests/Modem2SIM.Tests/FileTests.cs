@@ -1,4 +1,4 @@
-// Задания 6 и 7: сохранение конфигурации в файл .mcf и открытие файла (каждая модель), чужой и отсутствующий файл
+// Сохранение конфигурации в файл .mcf и открытие файла (каждая модель), чужой и отсутствующий файл
 using System.IO;
 using Commands;
 using Xunit;
@@ -8,7 +8,7 @@ namespace Modem2SIM.Tests
     public class FileTests
     {
         [Fact]
-        public void Job6And7_EachModelRoundTripsThroughMcfFile()
+        public void EachModelRoundTripsThroughMcfFile()
         {
             var XML = new XML_Configuration();
             string file = Path.GetTempFileName();

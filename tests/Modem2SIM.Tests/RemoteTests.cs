@@ -1,4 +1,4 @@
-// Задания 8-10: сервер-ретранслятор на 127.0.0.1, модем по серийному номеру, чтение и запись, неизвестный номер
+// Сервер-ретранслятор на 127.0.0.1, модем по серийному номеру, чтение и запись, неизвестный номер
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -11,7 +11,7 @@ namespace Modem2SIM.Tests
     public class RemoteTests
     {
         [Fact]
-        public void Job8To10_ReadsAndWritesModemBehindServer()
+        public void ReadsAndWritesModemBehindServer()
         {
             var modems = new Dictionary<string, SimModem_Class> { { "075C14EF", new SimModem_Class("Wi-Fi") } };
             TcpListener server = Links_Class.StartServer(0, modems);

@@ -272,11 +272,11 @@ namespace Protocols
         #region ============ ПРОЦЕДУРЫ ДЛЯ ЗАПИСИ ДАННЫХ ============
         public byte COMPortWriteVTP(byte Command, byte[] Data = null)
         {
-            byte[] CommandToSend = new byte[1];
+            byte[] countArray = new byte[1];
             byte result;
 
             //Command
-            byte[] Command1 = new byte[] { Command };
+            byte[] commandArray = new byte[] { Command };
 
             //Data
 
@@ -285,62 +285,62 @@ namespace Protocols
 
             //Count
             if (CommandCount - 1 == 255) CommandCount = 0;
-            CommandToSend[0] = CommandCount;
+            countArray[0] = CommandCount;
             CommandCount++;
 
             try
             {
                 byte[] CRC = BitConverter.GetBytes(CalcCRCvtp(ConcatArrays(TitleToModemVTP,
-                                                                                      CommandToSend,
-                                                                                      Command1,
+                                                                                      countArray,
+                                                                                      commandArray,
                                                                                       Data)));
                 
 
-                byte[] ArrayOfBytes2 = ConcatArrays(TitleToModemVTP,
-                                                CommandToSend,
-                                                Command1,
+                byte[] frameToSend = ConcatArrays(TitleToModemVTP,
+                                                countArray,
+                                                commandArray,
                                                 Data,
                                                 CRC);
 
 
-                byte[] ArrayOfBytesStuff = new byte[ArrayOfBytes2.Length];
+                byte[] frameAfterReplace = new byte[frameToSend.Length];
 
                 int i = 0;
 
                               
 
-                foreach (byte ArrayOfBytes in ArrayOfBytes2)
+                foreach (byte b in frameToSend)
                 {
-                    switch (ArrayOfBytes)
+                    switch (b)
                     {
                         case 0xC0:
                             {
-                                ArrayOfBytesStuff[i] = 0xDB;
-                                Array.Resize(ref ArrayOfBytesStuff, ArrayOfBytesStuff.Length + 1);
+                                frameAfterReplace[i] = 0xDB;
+                                Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
                                 i++;
-                                ArrayOfBytesStuff[i] = 0xDC;
+                                frameAfterReplace[i] = 0xDC;
                             }
                             break;
                         case 0xDB:
                             {
-                                ArrayOfBytesStuff[i] = 0xDB;
-                                Array.Resize(ref ArrayOfBytesStuff, ArrayOfBytesStuff.Length + 1);
+                                frameAfterReplace[i] = 0xDB;
+                                Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
                                 i++;
-                                ArrayOfBytesStuff[i] = 0xDD;                                
+                                frameAfterReplace[i] = 0xDD;                                
                             }
                             break;
 
                         case 0xC1:
                             {
-                                ArrayOfBytesStuff[i] = 0xDB;
-                                Array.Resize(ref ArrayOfBytesStuff, ArrayOfBytesStuff.Length + 1);
+                                frameAfterReplace[i] = 0xDB;
+                                Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
                                 i++;
-                                ArrayOfBytesStuff[i] = 0xDE;                              
+                                frameAfterReplace[i] = 0xDE;                              
                             }
                             break;
                         default:
                             {                                
-                                ArrayOfBytesStuff[i] = ArrayOfBytes;
+                                frameAfterReplace[i] = b;
                             }
                             break;
                     }
@@ -348,11 +348,11 @@ namespace Protocols
                 }
                
 
-                byte[] ArrayOfBytes3 = ConcatArrays(startByte,
-                                                    ArrayOfBytesStuff,
+                byte[] frameForModem = ConcatArrays(startByte,
+                                                    frameAfterReplace,
                                                     stopByte);
 
-                _serialPort.Write(ArrayOfBytes3, 0, ArrayOfBytes3.Length);
+                _serialPort.Write(frameForModem, 0, frameForModem.Length);
 
                 result = _err(0x00);
             }
@@ -523,10 +523,10 @@ namespace Protocols
         #region ============ ПРОЦЕДУРЫ ДЛЯ ЗАПИСИ ДАННЫХ ============
         public byte COMPortWriteMODBUS(byte Command, byte[] Data = null)
         {
-            byte[] Command1 = new byte[]{Command};
+            byte[] commandArray = new byte[]{Command};
             byte Crc;
             byte[] CrcByte;
-            byte[] ArrayOfBytesStuff;
+            byte[] frameAfterReplace;
             byte result;
 
             if (Data == null) Data = new byte[] { };
@@ -535,55 +535,55 @@ namespace Protocols
             try
             {
                 Crc = CalcCRCmodbus(ConcatArrays(TitleToModemMODBUS,
-                                                Command1,
+                                                commandArray,
                                                 Data));
                 CrcByte = new byte[] { Crc };
                  
 
-                byte[] ArrayOfBytes2 = ConcatArrays(TitleToModemMODBUS,
-                                                Command1,
+                byte[] frameToSend = ConcatArrays(TitleToModemMODBUS,
+                                                commandArray,
                                                 Data,
                                                 CrcByte);
 
 
-                ArrayOfBytesStuff = new byte[ArrayOfBytes2.Length];
+                frameAfterReplace = new byte[frameToSend.Length];
 
                 int i = 0;
 
 
 
-                foreach (byte ArrayOfBytes in ArrayOfBytes2)
+                foreach (byte b in frameToSend)
                 {
-                    switch (ArrayOfBytes)
+                    switch (b)
                     {
                         case 0xC0:
                             {
-                                ArrayOfBytesStuff[i] = 0xDB;
-                                Array.Resize(ref ArrayOfBytesStuff, ArrayOfBytesStuff.Length + 1);
+                                frameAfterReplace[i] = 0xDB;
+                                Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
                                 i++;
-                                ArrayOfBytesStuff[i] = 0xDC;
+                                frameAfterReplace[i] = 0xDC;
                             }
                             break;
                         case 0xDB:
                             {
-                                ArrayOfBytesStuff[i] = 0xDB;
-                                Array.Resize(ref ArrayOfBytesStuff, ArrayOfBytesStuff.Length + 1);
+                                frameAfterReplace[i] = 0xDB;
+                                Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
                                 i++;
-                                ArrayOfBytesStuff[i] = 0xDD;
+                                frameAfterReplace[i] = 0xDD;
                             }
                             break;
 
                         case 0xC1:
                             {
-                                ArrayOfBytesStuff[i] = 0xDB;
-                                Array.Resize(ref ArrayOfBytesStuff, ArrayOfBytesStuff.Length + 1);
+                                frameAfterReplace[i] = 0xDB;
+                                Array.Resize(ref frameAfterReplace, frameAfterReplace.Length + 1);
                                 i++;
-                                ArrayOfBytesStuff[i] = 0xDE;
+                                frameAfterReplace[i] = 0xDE;
                             }
                             break;
                         default:
                             {
-                                ArrayOfBytesStuff[i] = ArrayOfBytes;
+                                frameAfterReplace[i] = b;
                             }
                             break;
                     }
@@ -591,11 +591,11 @@ namespace Protocols
                 }
 
 
-                byte[] ArrayOfBytes3 = ConcatArrays(startByte,
-                                                    ArrayOfBytesStuff,
+                byte[] frameForModem = ConcatArrays(startByte,
+                                                    frameAfterReplace,
                                                     stopByte);
 
-                _serialPort.Write(ArrayOfBytes3, 0, ArrayOfBytes3.Length);
+                _serialPort.Write(frameForModem, 0, frameForModem.Length);
 
                 result = _err(0x00);
             }

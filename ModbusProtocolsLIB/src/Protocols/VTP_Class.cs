@@ -142,7 +142,7 @@ namespace Protocols
         /// <returns></returns>
         public byte COMPortWrite(byte Command, byte[] Data = null)
         {
-            byte[] commandArray = new byte[1];
+            byte[] countArray = new byte[1];
             byte[] frameType = {Command};
             byte[] crc;                                             // Calculating crc for send packet
             byte[] frameToSend;
@@ -152,13 +152,13 @@ namespace Protocols
 
             if (Data == null) Data = new byte[0];
             if (CommandCount-1 == 255) CommandCount = 0;
-            commandArray[0] = CommandCount;
+            countArray[0] = CommandCount;
             CommandCount++;
             try
             {
                 // short frame without replace and before replace
-                crc = BitConverter.GetBytes(CalcCRC(ConcatArrays(TitleToModem, commandArray, frameType, Data)));
-                frameToSend = ConcatArrays(TitleToModem, commandArray, frameType, Data, crc);
+                crc = BitConverter.GetBytes(CalcCRC(ConcatArrays(TitleToModem, countArray, frameType, Data)));
+                frameToSend = ConcatArrays(TitleToModem, countArray, frameType, Data, crc);
                 // replacing 192, 193, 219 bytes
                 frameAfterReplace = new byte[frameToSend.Length];
                 kk = 0;

@@ -39,6 +39,14 @@ namespace Modem2SIM.Tests
             Assert.Equal(sim1, sim1Read);
 
             Assert.Equal(0x23, XML.Open2xSIMConfiguration(file, out sim2Read));       // "Выбран некорректный файл конфигурации!"
+
+            // файл, который не удалось записать или прочитать, закрыт: его можно открыть без совместного доступа
+            sim1.APN = "apn\u0001";
+            Assert.Equal(0x21, XML.Save1xSIMConfiguration(file, sim1));
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            File.WriteAllText(file, "<configuration modem=\"2xSIM\"><SPEED MODE=\"4G\"/></configuration>");
+            Assert.Equal(0x22, XML.Open2xSIMConfiguration(file, out sim2Read));
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             File.Delete(file);
             Assert.Equal(0x22, XML.OpenWiFiConfiguration(file, out wifiRead));
         }

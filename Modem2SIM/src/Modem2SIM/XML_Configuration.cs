@@ -23,7 +23,7 @@ namespace Modem2SIM
                 settings.Indent = true;
                 settings.NewLineOnAttributes = false;
 
-                XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
+                using XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
 
                 xmlWriter.WriteStartDocument();
                 xmlWriter.WriteStartElement("configuration");
@@ -59,7 +59,7 @@ namespace Modem2SIM
                 settings.Indent = true;
                 settings.NewLineOnAttributes = false;
 
-                XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
+                using XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
 
                 xmlWriter.WriteStartDocument();
                 xmlWriter.WriteStartElement("configuration");
@@ -119,7 +119,7 @@ namespace Modem2SIM
                 settings.Indent = true;
                 settings.NewLineOnAttributes = false;
 
-                XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
+                using XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
 
                 xmlWriter.WriteStartDocument();
                 xmlWriter.WriteStartElement("configuration");
@@ -175,7 +175,7 @@ namespace Modem2SIM
                 settings.Indent = true;
                 settings.NewLineOnAttributes = false;
 
-                XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
+                using XmlWriter xmlWriter = XmlWriter.Create(ConfigurationXMLFileName, settings);
 
                 xmlWriter.WriteStartDocument();
                 xmlWriter.WriteStartElement("configuration");
@@ -204,7 +204,7 @@ namespace Modem2SIM
 
             try
             {
-                XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
+                using XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
 
                 while (xmlReader.Read())
                 {
@@ -250,7 +250,7 @@ namespace Modem2SIM
 
             try
             {
-                XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
+                using XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
 
                 while (xmlReader.Read())
                 {
@@ -322,7 +322,7 @@ namespace Modem2SIM
 
             try
             {
-                XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
+                using XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
 
                 while (xmlReader.Read())
                 {
@@ -389,7 +389,7 @@ namespace Modem2SIM
 
             try
             {
-                XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
+                using XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
 
                 while (xmlReader.Read())
                 {
@@ -417,7 +417,7 @@ namespace Modem2SIM
             byte result = 0;
             try
             {
-                XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
+                using XmlReader xmlReader = XmlReader.Create(ConfigurationXMLFileName);
 
                 while (xmlReader.Read())
                 {

@@ -47,6 +47,9 @@ namespace Modem2SIM.Tests
             File.WriteAllText(file, "<configuration modem=\"2xSIM\"><SPEED MODE=\"4G\"/></configuration>");
             Assert.Equal(0x22, XML.Open2xSIMConfiguration(file, out sim2Read));
             File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            File.WriteAllText(file, "<configuration modem=");
+            Assert.Equal(0x22, XML.OpenWiFiConfiguration(file, out wifiRead));        // "Ошибка чтения файла конфигурации!"
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             File.Delete(file);
             Assert.Equal(0x22, XML.OpenWiFiConfiguration(file, out wifiRead));
         }

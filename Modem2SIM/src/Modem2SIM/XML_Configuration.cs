@@ -200,7 +200,9 @@ namespace Modem2SIM
             Configuration = conf;
 
             if (File.Exists(ConfigurationXMLFileName) == false) return 0x22;
-            if (CheckModel(ConfigurationXMLFileName) != MODE_1xSIM) return 0x23;
+            byte model = CheckModel(ConfigurationXMLFileName);
+            if (model == 0x22) return 0x22;
+            if (model != MODE_1xSIM) return 0x23;
 
             try
             {
@@ -246,7 +248,9 @@ namespace Modem2SIM
             Configuration = conf;
 
             if (File.Exists(ConfigurationXMLFileName) == false) return 0x22;
-            if (CheckModel(ConfigurationXMLFileName) != MODE_2xSIM) return 0x23;
+            byte model = CheckModel(ConfigurationXMLFileName);
+            if (model == 0x22) return 0x22;
+            if (model != MODE_2xSIM) return 0x23;
 
             try
             {
@@ -318,7 +322,9 @@ namespace Modem2SIM
             Configuration = conf;
 
             if (File.Exists(ConfigurationXMLFileName) == false) return 0x22;
-            if (CheckModel(ConfigurationXMLFileName) != MODE_WIFI) return 0x23;
+            byte model = CheckModel(ConfigurationXMLFileName);
+            if (model == 0x22) return 0x22;
+            if (model != MODE_WIFI) return 0x23;
 
             try
             {
@@ -385,7 +391,9 @@ namespace Modem2SIM
             Configuration = conf;
 
             if (File.Exists(ConfigurationXMLFileName) == false) return 0x22;
-            if (CheckModel(ConfigurationXMLFileName) != MODE_ISM) return 0x23;
+            byte model = CheckModel(ConfigurationXMLFileName);
+            if (model == 0x22) return 0x22;
+            if (model != MODE_ISM) return 0x23;
 
             try
             {
@@ -451,7 +459,7 @@ namespace Modem2SIM
                 }
                 xmlReader.Close();
             }
-            catch { }
+            catch { return 0x22; }                              // файл не читается: ошибка чтения, а не чужая модель
             return result;
         }
     }

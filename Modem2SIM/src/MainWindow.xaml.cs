@@ -2519,7 +2519,7 @@ namespace Modem2SIM
                         while (i < 3)
                         {
                             if (!CMD.RemoteMode) StatusCodeF = CMD.ConfigurationMode(ModemModel, false);
-                            else CMD.ConfigurationModeRemote(false, ref ModemModel);
+                            else StatusCodeF = CMD.ConfigurationModeRemote(false, ref ModemModel);
                             if (StatusCodeF != 0) {; }
                             else break;
                             i++;
@@ -2592,7 +2592,7 @@ namespace Modem2SIM
                         while (i < 3)
                         {
                             if (!CMD.RemoteMode) StatusCodeF = CMD.ConfigurationMode(ModemModel, false);
-                            else CMD.ConfigurationModeRemote(false, ref ModemModel);
+                            else StatusCodeF = CMD.ConfigurationModeRemote(false, ref ModemModel);
                             if (StatusCodeF != 0) {; }
                             else break;
                             i++;

@@ -3911,9 +3911,9 @@ namespace Modem2SIM
                 CloseCOMPort();
                 CMD.RemoteServerClose();
                 Properties.Settings.Default.IP = TextBoxIP.Text;
-                Properties.Settings.Default.Port = Convert.ToInt32(TextBoxPort.Text);
+                if (Int32.TryParse(TextBoxPort.Text, out Int32 port)) Properties.Settings.Default.Port = port;          // пустое поле: прежнее значение
                 Properties.Settings.Default.Serial = TextBoxAddr.Text;
-                Properties.Settings.Default.Timeout = Convert.ToInt32(TextBoxTime.Text);
+                if (Int32.TryParse(TextBoxTime.Text, out Int32 timeout)) Properties.Settings.Default.Timeout = timeout;
                 Properties.Settings.Default.Save();
             }
             catch

@@ -32,7 +32,9 @@ namespace Modem2SIM.Tests
                 Assert.Equal("Модем Wi-Fi", info.nameMake);
 
                 var read = new ModemCommandsClass.ModemWiFiConfiguration();
-                Assert.Equal(0, CMD.GetModemWiFiConfiguration(ref read));              // после трёх запросов - Reconnect
+                object client = ErrorTests.Field(ErrorTests.Field(CMD, "LAN"), "tcpClient");
+                Assert.Equal(0, CMD.GetModemWiFiConfiguration(ref read));
+                Assert.Same(client, ErrorTests.Field(ErrorTests.Field(CMD, "LAN"), "tcpClient"));    // все ответы пришли: без Reconnect
                 var changed = read;
                 changed.SRV2 = "backup.host";
                 CMD.ChangeParams = Window.ChangeParams(changed, read);

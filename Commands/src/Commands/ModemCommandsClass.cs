@@ -616,6 +616,7 @@ namespace Commands
                 {
                     pbRefresh += 20;
                     cmd = Encoding.ASCII.GetBytes(ConfigCommandISM[i] + "?");
+                    TryCounter = 0;
                     for (K = 0; K < 3; K++)
                     {
                         if (!RemoteMode)
@@ -710,6 +711,7 @@ namespace Commands
                     catch { }
                     cmd = Encoding.ASCII.GetBytes(ConfigCommandISM[i] +
                         "=" + ParamValue[i]);
+                    TryCounter = 0;
                     for (k = 0; k < 3; k++)
                     {
                         if (!RemoteMode)
@@ -987,6 +989,7 @@ namespace Commands
                 {
                     pbRefresh += 4;
                     cmd = Encoding.ASCII.GetBytes(ConfigCommandWiFi[i] + "?");
+                    TryCounter = 0;
                     for (K = 0; K < 3; K++)
                     {
                         if (!RemoteMode)
@@ -1127,6 +1130,7 @@ namespace Commands
                     catch { }
                     cmd = Encoding.ASCII.GetBytes(ConfigCommandWiFi[i] +
                         "=" + ParamValue[i]);
+                    TryCounter = 0;
                     for (k = 0; k < 3; k++)
                     {
                         if (!RemoteMode)
@@ -1498,6 +1502,7 @@ namespace Commands
                 {
                     pbRefresh += 3;
                     cmd = Encoding.ASCII.GetBytes(ConfigCommand2xSIM[i] + "?");
+                    TryCounter = 0;
                     for (K = 0; K < 3; K++)
                     {
                         if (!RemoteMode)
@@ -1664,6 +1669,7 @@ namespace Commands
                     try { if (!ChangeParams[i] && !LoadConfigFile) continue; }
                     catch { }
                     cmd = Encoding.ASCII.GetBytes(ConfigCommand2xSIM[i] + "=" + ParamValue[i]);
+                    TryCounter = 0;
                     for (k = 0; k < 3; k++)
                     {
                         if (!RemoteMode)

@@ -50,6 +50,8 @@ namespace Modem2SIM.Tests
             {
                 CMD.InitCOMPortModem2xSIM(silent.Name, 115200, 8, 1, 0);
                 Assert.Equal(262, CMD.ConfigurationMode(2, true));      // "Модем не обнаружен"
+                var info = new ModemCommandsClass.ModemInfo();
+                Assert.Equal(0x406, CMD.GetModemRequisitesInfo(2, ref info));   // "Ошибка чтения реквизитов", не пустые реквизиты
             }
             CMD.CloseCOMPortModem2xSIM();
         }

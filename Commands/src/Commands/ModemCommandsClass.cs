@@ -223,14 +223,11 @@ namespace Commands
                 case 1:
                     break;
                 case 2:
-                    GetModem2xSIMRequisitesInfo(out RequisitesInfo);
-                    break;
+                    return GetModem2xSIMRequisitesInfo(out RequisitesInfo);
                 case 3:
-                    GetModemWiFiRequisitesInfo(out RequisitesInfo);
-                    break;
+                    return GetModemWiFiRequisitesInfo(out RequisitesInfo);
                 case 4:
-                    GetModemISMRequisitesInfo(out RequisitesInfo);
-                    break;
+                    return GetModemISMRequisitesInfo(out RequisitesInfo);
             }
             return 0;
         }

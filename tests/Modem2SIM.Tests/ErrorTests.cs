@@ -26,6 +26,7 @@ namespace Modem2SIM.Tests
             else if (protocol == "TCP") body.AddRange(request.Skip(1).Take(8));
             else body.AddRange(new byte[] { (byte)(request[1] ^ (fault == "title" ? 1 : 0)), request[2], request[3] });
             body.Add(fault == "err08" ? (byte)0x08 : fault == "err01" ? (byte)0x01 : (byte)0);
+            if (fault == "short") body.Add(5);                              // один байт данных там, где ждут два
             if (protocol == "VTP") body.AddRange(BitConverter.GetBytes((ushort)(Window.VTP.CalcCRC(body.ToArray()) ^ (fault == "crc" ? 1 : 0))));
             else body.Add((byte)(Links_Class.MODBUS.CalcCRC(body.ToArray()) + (fault == "crc" ? 1 : 0)));
             byte[] frame = Links_Class.Frame(body);
@@ -131,6 +132,25 @@ namespace Modem2SIM.Tests
                 CMD.Disconnect();
                 CMD.RemoteMode = false;
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public void LteRangeErrorsAreReturned()
+        {
+            using (var pty = new PtyPort())
+            {
+                ModemCommandsClass CMD = Window.CMD();
+                CMD.InitCOMPortModem2xSIM(pty.Name, 115200, 8, 1, 0);
+                pty.ReplyLater(request => Answer(request, "MODBUS", "short"));
+                byte Mode, Band;
+                Assert.Equal(3, CMD.GetRangeLTE(out Mode, out Band) >> 8);                  // "Ошибка чтения конфигурации"
+                pty.ReplyLater(request => Answer(request, "MODBUS", "err08"), count: 3);     // диапазон LTE (0x32) не принят
+                var conf = new ModemCommandsClass.Modem2xSIMConfiguration();
+                conf.ON4G = "1";
+                CMD.ChangeParams = new bool[29];
+                Assert.Equal(3, CMD.SaveModem2xSIMConfiguration(conf) >> 8);                // без сохранения (0x20)
+                CMD.CloseCOMPortModem2xSIM();
             }
         }
 

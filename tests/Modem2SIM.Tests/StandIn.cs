@@ -38,15 +38,18 @@ namespace Modem2SIM.Tests
             }
         }
 
-        /// <summary>Ждёт запрос на другом конце (до байта end: C1 кадра, CR команды AT) и отвечает тем, что построит answer</summary>
-        public void ReplyLater(Func<byte[], byte[]> answer, byte end = 0xC1)
+        /// <summary>Ждёт count запросов на другом конце (до байта end: C1 кадра, CR команды AT) и отвечает тем, что построит answer</summary>
+        public void ReplyLater(Func<byte[], byte[]> answer, byte end = 0xC1, int count = 1)
         {
             new Thread(() =>
             {
-                var request = new List<byte>();
-                while (!request.Contains(end)) request.Add((byte)Other.ReadByte());
-                byte[] a = answer(request.ToArray());
-                Other.Write(a, 0, a.Length);
+                for (int i = 0; i < count; i++)
+                {
+                    var request = new List<byte>();
+                    while (!request.Contains(end)) request.Add((byte)Other.ReadByte());
+                    byte[] a = answer(request.ToArray());
+                    Other.Write(a, 0, a.Length);
+                }
             }).Start();
         }
 

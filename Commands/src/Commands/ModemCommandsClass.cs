@@ -1432,7 +1432,7 @@ namespace Commands
                 Mode = Data[0];
                 Band = Data[1];
             }
-            catch { }
+            catch { return _err(3); }
             return 0;
         }
         public UInt16 SetRangeLTE(byte Mode, byte Band)
@@ -1475,7 +1475,7 @@ namespace Commands
                 if (StatusCode != 0)
                     return _err(3, StatusCode);
             }
-            catch { }
+            catch { return _err(5); }
             return 0;
         }
         /// <summary>
@@ -1604,6 +1604,7 @@ namespace Commands
                 {
                     byte Mode = 0, Band = 0;
                     StatusCodeF = GetRangeLTE(out Mode, out Band);
+                    if (StatusCodeF != 0) return StatusCodeF;
                     Configuration_.IoTMode = Mode;
                     Configuration_.IoTBand = Band;
                 }
@@ -1729,6 +1730,7 @@ namespace Commands
                 if (Configuration.ON4G != "")
                 {
                     StatusCodeF = SetRangeLTE(Configuration.IoTMode, Configuration.IoTBand);
+                    if (StatusCodeF != 0) return StatusCodeF;
                 }
 
                 //Сохранить конфигурацию

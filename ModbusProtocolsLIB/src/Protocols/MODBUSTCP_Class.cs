@@ -109,9 +109,9 @@ namespace Protocols
                 netStream = tcpClient.GetStream();
                 _ipDef = _ipAddr;
                 _portDef = _port;
+                stopNetwork = false;                            // cleared before the receive thread looks at it
                 Thread ThreadRec = new Thread(ReceiveRun);      // creating thread for receive modem data
                 ThreadRec.Start();
-                stopNetwork = false;
             }
             catch
             { return 36; }

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using Commands;
 using ModemStandIn;
+using Protocols;
 using Xunit;
 
 namespace Modem2SIM.Tests
@@ -20,6 +21,7 @@ namespace Modem2SIM.Tests
             try
             {
                 Assert.Equal(36, CMD.CheckConnect());
+                Assert.Equal(37, new MODBUSTCP_Class().WriteTCP(0x07));              // до подключения кадр не ушёл: не успех
                 Assert.Equal(0, CMD.RemoteServerConnect("127.0.0.1", port));
                 Assert.Equal(0, CMD.CheckConnect());
                 byte type = 0;

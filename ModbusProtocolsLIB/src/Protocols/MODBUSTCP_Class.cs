@@ -211,8 +211,9 @@ namespace Protocols
                 }
                 // packet for send to Modem
                 frameForModem = ConcatArrays(startByte, frameAfterReplace, stopByte);
-                if (netStream != null)
-                    netStream.Write(frameForModem, 0, frameForModem.Length);
+                if (netStream == null)
+                    return _err(37);                            // no connection: nothing is sent
+                netStream.Write(frameForModem, 0, frameForModem.Length);
                 return _err();
             }
             catch { return _err(37); }

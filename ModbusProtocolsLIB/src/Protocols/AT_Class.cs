@@ -189,17 +189,20 @@ namespace Protocols
 
             if (BytesToRead >= 5)
             {
+                byte[] received = null;                             // null, если порт не прочитан: чтение вернёт ошибку
                 try
                 {
                     Thread.Sleep(35);
                     BytesToRead = _serialPort.BytesToRead;
-                    Array.Resize(ref DataBuffer, BytesToRead);
-                    _serialPort.Read(DataBuffer, 0, BytesToRead);
-                    DataReceived = true;
+                    received = new byte[BytesToRead];
+                    _serialPort.Read(received, 0, BytesToRead);
                 }
                 catch
                 {
+                    received = null;
                 }
+                if (!DataReceived) DataBuffer = received;           // разбираемый кадр не заменяется
+                DataReceived = true;
             };
         }
         #endregion

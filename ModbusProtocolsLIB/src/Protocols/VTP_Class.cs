@@ -221,15 +221,17 @@ namespace Protocols
             catch { return; }
             if (bytes > 8)
             {
+                byte[] received = null;                             // stays null if the port can't be read: the reader returns 9
                 try
                 {
                     Thread.Sleep(35);
                     bytes = _serialPort.BytesToRead;
-                    Array.Resize(ref DataBuffer, bytes);
-                    _serialPort.Read(DataBuffer, 0, bytes);
-                    DataReceived = true;
+                    received = new byte[bytes];
+                    _serialPort.Read(received, 0, bytes);
                 }
-                catch { }
+                catch { received = null; }
+                if (!DataReceived) DataBuffer = received;           // a frame the reader is decoding is not replaced
+                DataReceived = true;
             }
         }
         /// <summary>

@@ -247,7 +247,8 @@ namespace Protocols
                         return _err(6); // no answer
                     break;              // a part of a frame only: checked below
                 }
-                if (dataBuffer.Length > 1 && dataBuffer[dataBuffer.Length - 1] == stopByte[0])
+                byte[] received = dataBuffer;                   // one array: the receive thread may hand over a longer one meanwhile
+                if (received.Length > 1 && received[received.Length - 1] == stopByte[0])
                 { dataReceived = true; }        // the whole frame, up to its stop byte
             }
             WatchdogTimer.Stop();

@@ -34,9 +34,10 @@ namespace Modem2SIM.Tests
                 Assert.Equal("Модем Wi-Fi", info.nameMake);
 
                 var read = new ModemCommandsClass.ModemWiFiConfiguration();
-                object client = ErrorTests.Field(ErrorTests.Field(CMD, "LAN"), "tcpClient");
+                object LAN = ErrorTests.Field(CMD, "LAN");
+                object client = ErrorTests.Field(LAN, "tcpClient");
                 Assert.Equal(0, CMD.GetModemWiFiConfiguration(ref read));
-                Assert.Same(client, ErrorTests.Field(ErrorTests.Field(CMD, "LAN"), "tcpClient"));    // все ответы пришли: без Reconnect
+                Assert.Same(client, ErrorTests.Field(LAN, "tcpClient"));                // все ответы пришли: без Reconnect
                 var changed = read;
                 changed.SRV2 = "backup.host";
                 CMD.ChangeParams = Window.ChangeParams(changed, read);
